@@ -1,0 +1,15 @@
+using MelbeMex.Sys.IO.Nec;
+
+
+namespace MelbeMex.Transport.CE.Core.Protocol
+{
+    /// <summary>
+    /// Request packet with id 7 and no payload.
+    /// </summary>
+    public class NEC_GetGPRSComsCounter : PrivatePacket
+    {
+        public NEC_GetGPRSComsCounter() : base((byte)7)
+		{
+		}
+    }
+}
