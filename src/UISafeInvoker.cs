@@ -129,7 +129,7 @@ namespace MelbeMex.Transport.CE.Core
         /// public void ControlInvoke(object Sender, String Message)
         /// { }
         /// </example>
-        public void Invoke(MethodCallInvoker methodCallInvoker, object[] arguments)
+        public void Invoke(MethodCallInvoker methodCallInvoker, params object[] arguments)
         {
             
             this._mainThreadControl.Invoke(
@@ -151,7 +151,7 @@ namespace MelbeMex.Transport.CE.Core
         /// public void ControlInvoke(object Sender, String Message)
         /// { }
         /// </example>
-        public void BeginInvokeIfRequired(MethodCallInvoker methodCallInvoker, object[] arguments)
+        public void BeginInvokeIfRequired(MethodCallInvoker methodCallInvoker, params object[] arguments)
         {
             if (this.InvokeRequired)
                 this._mainThreadControl.BeginInvoke(
@@ -175,7 +175,7 @@ namespace MelbeMex.Transport.CE.Core
         /// public void ControlInvoke(object Sender, String Message)
         /// { }
         /// </example>
-        public void InvokeIfRequired(MethodCallInvoker methodCallInvoker, object[] arguments)
+        public void InvokeIfRequired(MethodCallInvoker methodCallInvoker, params object[] arguments)
         {
             if (this.InvokeRequired)
                 this._mainThreadControl.Invoke(
@@ -204,7 +204,7 @@ namespace MelbeMex.Transport.CE.Core
         /// <param name="methodCallInvoker"></param>
         /// <param name="arguments"></param>
         /// <returns></returns>
-        public IAsyncResult BeginInvoke(MethodCallInvoker methodCallInvoker, object[] arguments)
+        public IAsyncResult BeginInvoke(MethodCallInvoker methodCallInvoker, params object[] arguments)
         {
             return this._mainThreadControl.BeginInvoke(
                         new SafeMethodCallInvoker(this.SafeInvokedMethod),

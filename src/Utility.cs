@@ -11,10 +11,9 @@ using log4net;
 
 using Microsoft.Win32;
 
-using MelbeMex.Sys.IO.Nec;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 
-using Timezone=MelbeMex.Sys.IO.Nec.TimeZone;
+using Timezone=MelbeMex.Transport.CE.Core.TimeZone;
 
 namespace MelbeMex.Transport.CE.Core
 {
