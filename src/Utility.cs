@@ -335,8 +335,7 @@ namespace MelbeMex.Transport.CE.Core
                 return year * 12 + month;
             if(interval.ToUpper() == "Y")
                 return year;
-            // Since date1 is the later date, this day count is zero or negative.
-            return (date2 - date1).Days;
+            return (date1 - date2).Days;
         }
 
         // random index generator utility

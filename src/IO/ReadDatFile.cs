@@ -282,8 +282,7 @@ namespace MelbeMex.Transport.CE.Core.IO
 
         private string UnformatNewLine(string text)
         {
-            // Reverses WriteDatFile's escaping. Both CR and LF were written as the marker, so a
-            // CRLF comes back as two \n.
+            // Reverses WriteDatFile's escaping.
             return text.Replace("%NewLine%", "\n");
         }
 

@@ -82,7 +82,7 @@ namespace MelbeMex.Transport.CE.Core.IO
             // replace any carriage return/line feed combination
             // with a placefolder to denote the \n on the phone.
             if (-1 != text.IndexOf('\r'))
-                text = text.Replace(new string(new char[] { '\r' }), "%NewLine%");
+                text = text.Replace(new string(new char[] { '\r', '\n' }), "%NewLine%");
             if (-1 != text.IndexOf("\n"))
                 text = text.Replace("\n", "%NewLine%");
             return text;
