@@ -97,7 +97,7 @@ namespace MelbeMex.Transport.CE.Core.M16
             _engineInfo.Clear();
 
             //this is protocol for version 1, which is older.
-            if (_m16Major  <= 6 &&  _m16Minor < 80)
+            if (_m16Major < 6 || (_m16Major == 6 && _m16Minor < 80))
             {
                 ParseVersion1(reader);
             }

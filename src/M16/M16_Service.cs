@@ -3,18 +3,10 @@ namespace MelbeMex.Transport.CE.Core.M16
 	using System;
 	using System.Collections.Generic;
 	using System.Net;
-	using MelbeMex.Transport.Base.States;
 	using MelbeMex.Transport.CE.API;
-	using MelbeMex.Transport.CE.Core.Comms;
-	using MelbeMex.Transport.CE.Core.RAS;
 	using MelbeMex.Transport.CE.Core.Security;
-	using MelbeMex.Transport.CE.Core.Utils;
-	using MelbeMex.Transport.GenericProtocol;
 	using MelbeMex.Transport.GenericProtocol.Logistics;
-	using MelbeMex.Transport.GenericProtocol.Logistics.EmployeeInOut;
-	using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 
-	public delegate void CurrentTrailersDelegate(TrailerUnit[] units);
 	public delegate void MDTServerAddress(IPEndPoint address);
 	public delegate void MDTUnitID(int Id);
 	public delegate void SimCardNumber(string number);
@@ -32,8 +24,6 @@ namespace MelbeMex.Transport.CE.Core.M16
 	public delegate void SatelliteStatusUpdate(SatelliteStatusData Status);
 	public delegate void SatelliteMccDataRxd(MCC_Iridium_Protocols.Iridium_MCC_Packet iridiMCCRxdPacket);
 	public delegate void SatelliteMccDataTxdResult(bool result, int mccPacketID);
-	public delegate void DriverPointsRuleBroken(int uniqueID, int points);
-	public delegate void DriverPointsServerRuleBroken(int uniqueID, int points);
 
 	public delegate void SpeedLimitRequired(bool required);
 	public delegate void JobStateChanged(int currentState);

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using MelbeMex.Transport.CE.API;
-using MelbeMex.Transport.CE.API.Enum;
-using MelbeMex.Transport.CE.API.Exceptions;
 
 namespace MelbeMex.Transport.CE.Core.M16
 {

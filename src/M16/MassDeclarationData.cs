@@ -2,17 +2,10 @@ using System;
 using System.Collections.Generic;
 using log4net;
 using MelbeMex.Sys.IO;
-using MelbeMex.Sys.Configuration;
-using MelbeMex.Sys.Workers;
-using MelbeMex.Sys.Workers.WorkerQueues;
-using MelbeMex.Transport.CE.Core.Protocol;
-using MelbeMex.Sys.Configuration.Watch;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Sys;
 
 using MelbeMex.Transport.CE.API;
-using MelbeMex.Transport.CE.API.Enum;
-using MelbeMex.Transport.CE.API.Exceptions;
 
 namespace MelbeMex.Transport.CE.Core.M16
 {

@@ -4,8 +4,6 @@ using System.IO;
 
 using MelbeMex.Sys.IO;
 using MelbeMex.Transport.CE.API;
-using MelbeMex.Transport.CE.API.Enum;
-using MelbeMex.Transport.CE.API.Exceptions;
 
 using log4net;
 
@@ -250,30 +248,29 @@ namespace MelbeMex.Transport.CE.Core.M16
 
             os.WriteByte(_signalStrength);
 
-            // Only the first two bytes of each value are written, keeping the low 16 bits on a
-            // little-endian host.
-            packetByte = BitConverter.GetBytes((Int16)_BeamModemSBD_Response.MO_Status);
+            // Each value is written as its low 16 bits, high byte first, as Decode reads them.
+            packetByte = TwoBytes((Int16)_BeamModemSBD_Response.MO_Status);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemSBD_Response.MOMSN);
+            packetByte = TwoBytes(_BeamModemSBD_Response.MOMSN);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemSBD_Response.MT_Status);
+            packetByte = TwoBytes(_BeamModemSBD_Response.MT_Status);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemSBD_Response.MTMSN);
+            packetByte = TwoBytes(_BeamModemSBD_Response.MTMSN);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemSBD_Response.MT_Length);
+            packetByte = TwoBytes(_BeamModemSBD_Response.MT_Length);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemSBD_Response.MT_Queued);
+            packetByte = TwoBytes(_BeamModemSBD_Response.MT_Queued);
             os.Write(packetByte, 0, 2);
 
-            packetByte = BitConverter.GetBytes(_BeamModemStatus.MO_Flags);
+            packetByte = TwoBytes(_BeamModemStatus.MO_Flags);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemStatus.MOMSN);
+            packetByte = TwoBytes(_BeamModemStatus.MOMSN);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemStatus.MT_Flags);
+            packetByte = TwoBytes(_BeamModemStatus.MT_Flags);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemStatus.MTMSN);
+            packetByte = TwoBytes(_BeamModemStatus.MTMSN);
             os.Write(packetByte, 0, 2);
-            packetByte = BitConverter.GetBytes(_BeamModemStatus.RA);
+            packetByte = TwoBytes(_BeamModemStatus.RA);
             os.Write(packetByte, 0, 2);
 
             os.WriteByte(Convert.ToByte(_mccDataRxdInSatelliteBuffer));
@@ -285,6 +282,8 @@ namespace MelbeMex.Transport.CE.Core.M16
 
             return os.ToArray();
         }
+
+        private static byte[] TwoBytes(int value) { return new byte[] { (byte)(value >> 8), (byte)value }; }
 
         #region Public Properties
 
