@@ -3,12 +3,8 @@ namespace MelbeMex.Transport.CE.Core.M16
 	using System;
 	using System.Collections.Generic;
 	using System.Net;
-	using MelbeMex.Transport.Base.States;
 	using MelbeMex.Transport.CE.API;
-	using MelbeMex.Transport.CE.Core.Comms;
-	using MelbeMex.Transport.CE.Core.RAS;
 	using MelbeMex.Transport.CE.Core.Security;
-	using MelbeMex.Transport.CE.Core.Utils;
 	using MelbeMex.Transport.GenericProtocol;
 	using MelbeMex.Transport.GenericProtocol.Logistics;
 	using MelbeMex.Transport.GenericProtocol.Logistics.EmployeeInOut;

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using log4net;
 using MelbeMex.Sys.IO;
-using MelbeMex.Sys.Configuration;
-using MelbeMex.Sys.Workers;
-using MelbeMex.Sys.Workers.WorkerQueues;
 using MelbeMex.Transport.CE.Core.Protocol;
-using MelbeMex.Sys.Configuration.Watch;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Sys;
 

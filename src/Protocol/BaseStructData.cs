@@ -144,12 +144,11 @@ namespace MelbeMex.Transport.CE.Core.Protocol
                 }
                 else
                 {
-                    // The int overload writes four zero bytes per padding position.
-                    WriteLittleEndian(stream, (int)0x00);
+                    WriteLittleEndian(stream, (byte)0x00);
                 }
             }
 
-            WriteLittleEndian(stream, (int)0x00);
+            WriteLittleEndian(stream, (byte)0x00);
 
             return maxLength;
         }
