@@ -299,7 +299,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 											//Register sms state event
 											RegisterSmsStateEvent(new RegisterSmsStateEventPacket(segment), args.EndPoint);
 											break;
-										case (int)ShellApiCommandTypes.SendCurrentState:
+										case (int)ShellApiCommandTypes.SendState:
 											// send current state
 											SendState(new SendCurrentStatePacket(segment), args.EndPoint);
 											break;
