@@ -234,7 +234,7 @@ namespace MelbeMex.Transport.CE.Core.MCC
 			List<byte[]> segments = new List<byte[]>();;
 
 			//work out the number of packets to send
-			int numPackets = payload.Length/maxMCCPacketSize + 1;
+			int numPackets = (payload.Length - 1)/maxMCCPacketSize + 1;
 			_log.DebugFormat("{0} packets for message of length {1}", numPackets, payload.Length);
 
 			//then create the packets (msgs can be split then recombined at the other end)
