@@ -325,7 +325,7 @@ namespace MelbeMex.Transport.CE.Core
 									tz._daylightName = (string)zone.GetValue("Dlt");
 									// InitTzi throws if the TZI value is not exactly 44 bytes.
 									// That aborts the whole enumeration, and _zones stays null.
-									tz.InitTzi((byte[])zone.GetValue("TZI"), s);
+									tz.InitTzi((byte[])zone.GetValue("TZI"), tz._standardName);
 									zones.Add(tz);
 								}
 								finally
