@@ -61,8 +61,8 @@ namespace MelbeMex.Transport.CE.Core.IO
                 if (stream != null) // if we have chucked the stream
                 {
                     int len = stream.EndRead(ar);
-                    // A zero-length read, which is end of stream, still re-arms reading, so this
-                    // loops on a closed socket.
+                    // A zero-length read is end of stream: it fails like a read error.
+                    if (len == 0) throw new IOException("End of stream");
                     if (len > 0)
                     {
                         if (_rxHandler != null)

@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace MelbeMex.Transport.CE.Core.Services
 {
   /// <summary>
@@ -29,6 +31,14 @@ namespace MelbeMex.Transport.CE.Core.Services
     public NewLinePrintCommand()
     {
       Data = new byte[] { 10 };
+    }
+  }
+
+  public class TextPrintCommand : PrintCommand
+  {
+    public TextPrintCommand(string text)
+    {
+      Data = Encoding.ASCII.GetBytes(text);
     }
   }
 
