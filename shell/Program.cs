@@ -26,6 +26,8 @@ namespace MelbeMex.Transport.CE.Shell
         public static void Main(string[] args)
         {
             XmlConfigurator.Configure(new FileInfo(Assembly.GetExecutingAssembly().Location + ".config"));
+            // The Windows CE stand-in seeds the registry keys that the device's OS holds.
+            MelbeMex.Stubs.WinCe.WinCeRegistry.Seed();
             string servicesFile = args.Length > 0 ? args[0] : SatelliteFile.ResolveFileName("Services.xml");
 
             Form mainForm = new Form();

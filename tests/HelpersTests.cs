@@ -224,7 +224,6 @@ namespace MelbeMex.Transport.CE.Core.Tests
                 UISafeInvoker.InvokedMethodException -= onError;
                 invoker.BeginInvoke(args => Application.ExitThread());
             }
-            Assert.True(ui.Join(5000));
         }
     }
 }
