@@ -60,9 +60,9 @@ namespace MelbeMex.Transport.CE.Core
             // Create (or open) the registry key for this port number.
             RegistryKey portKey = _melbemexRegistryKey.CreateSubKey( _portKeyName );
             // Add the settings we want.
-            portKey.SetValue( "Dll",      driverDllPath, RegistryValueKind.String );
-            portKey.SetValue( "Prefix",   "COM",         RegistryValueKind.String );
-            portKey.SetValue( "FriendlyName", friendlyName, RegistryValueKind.String );
+            portKey.SetValue( "Dll",      driverDllPath, Microsoft.Win32.RegistryValueKind.String );
+            portKey.SetValue( "Prefix",   "COM",         Microsoft.Win32.RegistryValueKind.String );
+            portKey.SetValue( "FriendlyName", friendlyName, Microsoft.Win32.RegistryValueKind.String );
             // Flushed before activation so the device manager sees the new values.
             portKey.Flush();
             
