@@ -18,7 +18,7 @@ namespace MelbeMex.Transport.CE.Core.Services
     /// Collects bytes from a configured serial stream and raises OnBarCodeReceived once per line,
     /// tagging each bar code with the GPS position current when its line terminator arrived.
     /// </summary>
-    public class BarCodeService : IService
+    public class BarCodeService : IService, IRunnable
     {
         //-------------------------------------------------------------------------
         public delegate void BarCodeReceivedDelegate( BarCode barCode );

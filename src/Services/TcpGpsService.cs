@@ -97,6 +97,7 @@ namespace MelbeMex.Transport.CE.Core.Services
         /// </summary>
         public void Dispose()
         {
+            _stopThread = true;
             if (_providers != null)
             {
                 foreach (IProvider service in _providers)
