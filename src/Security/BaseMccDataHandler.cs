@@ -14,7 +14,7 @@ using MelbeMex.Transport.CE.Core.M16;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-using MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
+using static MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using log4net;
 using MelbeMex.Services.Phone;

@@ -4,10 +4,9 @@ namespace MelbeMex.Transport.CE.Core.Security
 	using System.Collections.Generic;
 	using MelbeMex.Transport.CE.API;
 	using MelbeMex.Transport.GenericProtocol.Logistics;
-	using MelbeMex.Transport.GenericProtocol.Logistics.EmployeeInOut;
 	using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 	using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-    using MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
+    using static MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
 
 	public delegate void MccLogin(bool success, string message);
 	public delegate void MccDataReceived(object data);

@@ -4,7 +4,6 @@ using System.IO;
 using MelbeMex.Sys;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.Services;
-using MelbeMex.Sys.Utilities;
 using MelbeMex.Transport.CE.API;
 using MelbeMex.Transport.CE.Core.M16;
 

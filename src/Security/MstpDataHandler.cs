@@ -4,7 +4,6 @@ using System.Text;
 using MelbeMex.Sys.Config;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Sys.IO;
-using MelbeMex.Sys.Diagnostic;
 using MelbeMex.Transport.CE.API;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
