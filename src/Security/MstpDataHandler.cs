@@ -484,7 +484,7 @@ namespace MelbeMex.Transport.CE.Core.Security
                         AllowFreeDial = true;
                     }
                     WebServiceInfo info = new WebServiceInfo("http://203.0.113.10:8090/MelbeMex.XMLWebSvcTransport/Service1.asmx", "YOUR_USERNAME", "YOUR_PASSWORD", FleetId, VehicleId);
-                    LoginData = new LoginResponseData(false, userId, UserName, "unknown", info, string.Empty, 0);
+                    LoginData = new LoginResponseData(false, 0, UserName, "unknown", info, string.Empty, userId);
                     break;
 
                 case 'O':
@@ -916,6 +916,7 @@ namespace MelbeMex.Transport.CE.Core.Security
                         UISafeInvoker.Instance.BeginInvoke(new MethodCallInvoker(SafeLoginStatusChanged), new object[] { false, NO_MCC_CONNECTION });
                         SetTimer(KeepAliveMilliSeconds, KEEP_ALIVE_COOKIE);
                         _loginKeepAlives = 0;
+                        AwaitingLoginResponse = MccDataHandlerLoginStatus.NoLogin;
                         // its dead get rid of it
                         LoginPacketAcked();
                     }
