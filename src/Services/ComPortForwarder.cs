@@ -164,6 +164,7 @@ namespace MelbeMex.Transport.CE.Core.Services
         {
           // create a forwarder between the two
           _streamForwarder = new SerialForwarder(_inStream, _virtualStream);
+          new SerialForwarder(_virtualStream, _inStream);
         }
       }
       catch (Exception ex)

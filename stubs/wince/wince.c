@@ -11,12 +11,16 @@
  *  - toolhelp snapshots of the processes in /proc; OpenProcess/TerminateProcess by pid;
  *  - named events as handles (WaitForSingleObject is the waiting side, e.g. a backlight driver);
  *  - power status from /sys/class/power_supply;
- *  - ActivateDevice/DeactivateDevice: the device's registry key is recorded as active;
+ *  - ActivateDevice/DeactivateDevice: the device's registry key is recorded as active; a key of
+ *    the MelbeMex virtual COM port driver also makes its port COMn: of two joined ptys (below);
  *  - window calls on the X11 windows of $DISPLAY (Xvfb): a window is a top-level X window.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <errno.h>
+#include <fcntl.h>
+#include <poll.h>
+#include <pty.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
@@ -25,6 +29,8 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/mman.h>
+#include <sys/stat.h>
+#include <termios.h>
 #include <time.h>
 #include <unistd.h>
 #include <X11/Xlib.h>
@@ -618,15 +624,85 @@ EXPORT BOOL GetSystemPowerStatusEx(SYSTEM_POWER_STATUS_EX *ps, BOOL update)
 
 /* ---- devices: a key can be active once at a time ---- */
 
+/* A key of the MelbeMex virtual COM port driver, Drivers\MelbeMexVirtualCOMPorts\<n>, makes port
+ * COMn: as that driver does: two raw pty pairs whose masters a thread joins, the app side linked at
+ * /tmp/melbemex-ports/COMn (what other apps open as "COMn:"), the program side at
+ * /tmp/melbemex-ports/VirtualCOMn (what the program's serial factory opens). This library holds
+ * each slave open, so a side keeps working when its user closes it; what a side cannot take is
+ * lost, as on a UART. Deactivation ends the thread, closes the ptys and removes the links. */
+#define VPORT_KEY "Drivers\\MelbeMexVirtualCOMPorts\\"
+#define VPORT_DIR "/tmp/melbemex-ports"
+
+struct device { char *key; int master[2], slave[2], relaying; char link[2][64]; pthread_t relay; };
+
+static void *device_relay(void *arg)
+{
+	struct device *d = arg;
+	struct pollfd p[2] = { { d->master[0], POLLIN, 0 }, { d->master[1], POLLIN, 0 } };
+	char buf[1024];
+	while (poll(p, 2, -1) >= 0 || errno == EINTR)
+		for (int i = 0; i < 2; i++) {
+			ssize_t n = p[i].revents & POLLIN ? read(d->master[i], buf, sizeof buf) : 0;
+			if (n > 0)
+				n = write(d->master[!i], buf, n);
+		}
+	return NULL;
+}
+
+static void device_close(struct device *d)
+{
+	if (d->relaying) {
+		pthread_cancel(d->relay);
+		pthread_join(d->relay, NULL);
+	}
+	for (int i = 0; i < 2; i++)
+		if (d->master[i] >= 0) {
+			unlink(d->link[i]);
+			close(d->master[i]);
+			close(d->slave[i]);
+		}
+	free(d->key);
+	free(d);
+}
+
+static struct device *device_open(const char *key)
+{
+	struct device *d = calloc(1, sizeof *d);
+	struct termios raw;
+	char pts[64];
+	int ok = 1;
+	d->key = strdup(key);
+	d->master[0] = d->master[1] = -1;
+	if (strncasecmp(key, VPORT_KEY, strlen(VPORT_KEY)))
+		return d;
+	mkdir(VPORT_DIR, 0777);
+	for (int i = 0; i < 2 && ok && !openpty(&d->master[i], &d->slave[i], pts, NULL, NULL); i++) {
+		snprintf(d->link[i], sizeof d->link[i], i ? VPORT_DIR "/VirtualCOM%d" : VPORT_DIR "/COM%d",
+			 atoi(key + strlen(VPORT_KEY)));
+		unlink(d->link[i]);
+		tcgetattr(d->slave[i], &raw);
+		cfmakeraw(&raw);
+		ok = !tcsetattr(d->slave[i], TCSANOW, &raw) && fcntl(d->master[i], F_SETFL, O_NONBLOCK) != -1
+		     && !symlink(pts, d->link[i]);
+	}
+	d->relaying = d->master[1] >= 0 && ok && !pthread_create(&d->relay, NULL, device_relay, d);
+	if (!d->relaying) {
+		device_close(d);
+		return NULL;
+	}
+	return d;
+}
+
 EXPORT intptr_t ActivateDevice(const char *deviceKey, uint32_t clientInfo)
 {
 	intptr_t h = 0;
 	int active = 0;
+	struct device *d;
 	pthread_mutex_lock(&lock);
 	for (int i = 0; deviceKey && i < HANDLES; i++)
-		active |= handles[i].kind == DEVICE && !strcasecmp(handles[i].obj, deviceKey);
-	if (deviceKey && *deviceKey && !active && (h = handle_new(DEVICE, NULL, 0)))
-		handle_get(h, DEVICE)->obj = strdup(deviceKey);
+		active |= handles[i].kind == DEVICE && !strcasecmp(((struct device *)handles[i].obj)->key, deviceKey);
+	if (deviceKey && *deviceKey && !active && (d = device_open(deviceKey)) && !(h = handle_new(DEVICE, d, 0)))
+		device_close(d);
 	pthread_mutex_unlock(&lock);
 	return h;
 }
@@ -636,7 +712,7 @@ EXPORT BOOL DeactivateDevice(intptr_t h)
 	pthread_mutex_lock(&lock);
 	struct handle *hd = handle_get(h, DEVICE);
 	if (hd) {
-		free(hd->obj);
+		device_close(hd->obj);
 		hd->kind = FREE;
 	}
 	pthread_mutex_unlock(&lock);
