@@ -35,9 +35,10 @@ namespace System.Runtime.CompilerServices
 namespace MelbeMex.Transport.CE.Core.Tests
 {
     /// <summary>
-    /// UISafeInvoker.Instance is the first invoker made in the process; the code raises its events
-    /// through it. Made as the test assembly loads, on a UI thread that lives for the whole run (as
-    /// the start program's), so a test that ends its own UI thread does not leave it dead.
+    /// UISafeInvoker.Instance, the first invoker made, raises the code's events: made as the test
+    /// assembly loads, on a UI thread living for the whole run (as the start program's), so a test
+    /// ending its own UI thread leaves it alive. Mono posts other threads' ExitThread to this first
+    /// UI thread, so its loop is started again.
     /// </summary>
     internal static class UiThread
     {
@@ -45,14 +46,14 @@ namespace MelbeMex.Transport.CE.Core.Tests
         internal static void Start()
         {
             ManualResetEvent ready = new ManualResetEvent(false);
-            Thread ui = new Thread(() => { new UISafeInvoker(new Control()); ready.Set(); Application.Run(); });
+            Thread ui = new Thread(() => { new UISafeInvoker(new Control()); ready.Set(); while (true) Application.Run(); });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
             ready.WaitOne(10000);
         }
 
-        /// <summary>Returns once the calls queued on the UI thread so far have run.</summary>
+        /// <summary>Returns once the calls queued so far have run.</summary>
         public static void Flush()
         {
             UISafeInvoker.Instance.Invoke(_ => { });
@@ -60,7 +61,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
     }
 
     /// <summary>An interface's stand-in: members give the value set under their name (else the
-    /// default), and an event's handlers are kept under its name.</summary>
+    /// default); events keep their handlers under their name.</summary>
     public class Fake : RealProxy, IRemotingTypeInfo
     {
         public string TypeName { get; set; }
@@ -90,7 +91,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 
     public class MstpTests
     {
-        private static readonly string Header = "\u0005\u000b\u0005\u0000\u000b\u0001\u0001\u0012" + new string('\0', 23);
+        private static readonly string Header = "\x5\xb\x5\0\xb\x1\x1\x12" + new string('\0', 23);
 
         /// <summary>The keep-alive timer's call, by hand.</summary>
         public class Handler : MstpDataHandler
@@ -122,7 +123,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
             public Unit(bool gprs = true, bool run = true)
             {
                 Cleanup();
-                string status = Path.Combine(Path.GetTempPath(), "mstp-status.txt"), phone = Path.Combine(Path.GetTempPath(), "mstp-phone.txt");
+                string status = Path.GetTempPath() + "mstp-status.txt", phone = Path.GetTempPath() + "mstp-phone.txt";
                 File.WriteAllText(status, "CustomerBuild=2.5 Cust\nBattery=12.6\n");
                 File.WriteAllText(phone, "FleetPhoneBookId=5.3\n");
                 Fake phoneProvider = new Fake(typeof(IPhoneProvider));
