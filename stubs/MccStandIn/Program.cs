@@ -10,12 +10,24 @@
 //   to <host:port> <unit id>  the terminal to send to
 //   again                     send the last packet again (a duplicate)
 //   ack on|off                acknowledge received data, or not (to make the terminal retry)
+//   serve d|c <file> [<segment size>]
+//                             serve the file as download 'd' (WinCE) or 'c' (NEC): file number 1,
+//                             revision 1, segments of 512 bytes (or the size given) numbered from 1;
+//                             the terminal's requests (header "<k>d", segment "<k>r" + number, verify
+//                             "<k>v") are answered on their channel (or in the old protocol, as the
+//                             MSTP handler sends them) with 'H', 'D' and 'V' replies
+//   spoil <segment>|crc       the next reply for that segment has a wrong checksum, or the next
+//                             verify a wrong CRC-32 (once each)
+// The firmware versions reply 'V' is a data line: 'V', 6 bytes, WinCE major and minor, 1 byte, NEC
+// major and minor, 1 byte; e.g. WinCE 3.2 and NEC 1.5 for the MSTP handler: old 56000000000000030200010500
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using MelbeMex.Sys;
+using MelbeMex.Sys.IO;
 using MelbeMex.Sys.IO.Network;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.OldProtocol;
@@ -31,6 +43,10 @@ namespace MccStandIn
 		private static byte _sequence;
 		private static byte[] _last;
 		private static readonly ManualResetEvent _heard = new ManualResetEvent(false);
+		//served downloads by kind ('d' WinCE, 'c' NEC): the file and its segment size
+		private static readonly Dictionary<char, KeyValuePair<byte[], int>> _served = new Dictionary<char, KeyValuePair<byte[], int>>();
+		private static int _spoilSegment;
+		private static bool _spoilCrc;
 
 		public static int Main(string[] args)
 		{
@@ -74,23 +90,116 @@ namespace MccStandIn
 				_ack = words[1] == "on";
 			else if (words[0] == "again")
 				Send(_last);
+			else if (words[0] == "serve")
+				lock (_served)
+					_served[words[1][0]] = new KeyValuePair<byte[], int>(File.ReadAllBytes(words[2]), words.Length > 3 ? int.Parse(words[3]) : 512);
+			else if (words[0] == "spoil" && words[1] == "crc")
+				_spoilCrc = true;
+			else if (words[0] == "spoil")
+				_spoilSegment = int.Parse(words[1]);
 			else
 			{
 				byte[] payload = Hex(words.Length > 1 ? words[1] : "");
 				//data waits for a terminal to send to
 				_heard.WaitOne();
-				if (words[0] == "old")
-					Send(new MCCPacket(payload, 1, 1, (byte)MCCLayer.MccPacketType.Data) { iSequenceNumber = NextSequence(), iUnitId = (uint)_unitId }.ToByteArray);
-				else
+				SendData(words[0] == "old" ? -1 : int.Parse(words[0]), payload);
+			}
+		}
+
+		/// <summary>
+		/// Sends data on a channel, or in the old protocol for channel -1.
+		/// </summary>
+		private static void SendData(int channel, byte[] payload)
+		{
+			//replies to downloads are sent from the receive thread
+			lock (_client)
+			{
+				if (channel == -1)
 				{
-					MccLayer packet = new MccLayer { Channel = int.Parse(words[0]), Type = (byte)MccPacketType.Data, Data = payload, UnitId = _unitId };
-					foreach (MccLayer part in MccLayer.SplitMccPacket(packet, 700))
-					{
-						part.SequenceNumber = NextSequence();
-						Send(part.ToByteArray);
-					}
+					Send(new MCCPacket(payload, 1, 1, (byte)MCCLayer.MccPacketType.Data) { iSequenceNumber = NextSequence(), iUnitId = (uint)_unitId }.ToByteArray);
+					return;
+				}
+				MccLayer packet = new MccLayer { Channel = channel, Type = (byte)MccPacketType.Data, Data = payload, UnitId = _unitId };
+				foreach (MccLayer part in MccLayer.SplitMccPacket(packet, 700))
+				{
+					part.SequenceNumber = NextSequence();
+					Send(part.ToByteArray);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Answers a download request for a served file: the header, a segment or the verify.
+		/// </summary>
+		private static void ServeDownload(IMccPacket packet)
+		{
+			byte[] request = packet.Payload;
+			KeyValuePair<byte[], int> served;
+			lock (_served)
+				if (request.Length < 2 || !_served.TryGetValue((char)request[0], out served))
+					return;
+			byte[] file = served.Key;
+			int size = served.Value;
+			int segments = (file.Length + size - 1) / size;
+			ByteStreamWriter reply = new ByteStreamWriter();
+			reply.WriteByte(request[0]);
+			if (request[1] == 'd')
+			{
+				reply.WriteChar('H');
+				reply.WriteByte(1);
+				reply.WriteByte(1);
+				reply.Write2ByteInteger(segments);
+				reply.Write4ByteInteger(file.Length);
+			}
+			else if (request[1] == 'r')
+			{
+				int number = request[2] << 8 | request[3];
+				byte[] data = new byte[Math.Max(0, Math.Min(size, file.Length - (number - 1) * size))];
+				Array.Copy(file, (number - 1) * size, data, 0, data.Length);
+				reply.WriteChar('D');
+				reply.WriteByte(1);
+				reply.WriteByte(1);
+				reply.Write2ByteInteger(segments);
+				reply.Write2ByteInteger(number);
+				reply.Write2ByteInteger(data.Length);
+				reply.WriteByteArray(data);
+				reply.Write2ByteInteger(Sum(data) + (number == _spoilSegment ? 1 : 0));
+				if (number == _spoilSegment)
+					_spoilSegment = 0;
+			}
+			else if (request[1] == 'v')
+			{
+				reply.WriteChar('V');
+				reply.WriteByte(1);
+				reply.Write4ByteInteger(file.Length);
+				reply.Write2ByteInteger(Sum(file));
+				reply.Write4ByteUnsignedInteger(Crc32(file) ^ (_spoilCrc ? 1u : 0u));
+				_spoilCrc = false;
+			}
+			else
+				return;
+			Console.WriteLine("download '{0}{1}' answered", (char)request[0], (char)request[1]);
+			SendData(packet.Channel, reply.ToByteArray());
+		}
+
+		private static int Sum(byte[] data)
+		{
+			int sum = 0;
+			foreach (byte b in data)
+				sum += b;
+			return sum & 0xFFFF;
+		}
+
+		private static uint Crc32(byte[] data)
+		{
+			uint crc = 0xFFFFFFFF;
+			foreach (byte b in data)
+			{
+				crc ^= b;
+				for (int k = 0; k < 8; k++)
+					crc = (crc >> 1) ^ ((crc & 1) != 0 ? 0xEDB88320 : 0);
+			}
+			return ~crc;
 		}
 
 		private static void Received(object sender, ReceiveArgs args)
@@ -116,6 +225,7 @@ namespace MccStandIn
 				byte[] ack = MccPackets.CreateMccAckPacket(packet.Channel, packet.UnitId, packet.SequenceNumber).ToByteArray;
 				Console.WriteLine("ack seq {0}", packet.SequenceNumber);
 				_client.Send(ack, ack.Length, args.EndPoint);
+				ServeDownload(packet);
 			}
 		}
 
