@@ -315,8 +315,6 @@ namespace MelbeMex.Transport.CE.Core.Security
                 _mccAddress = mccAddress.ToString();
                 _mccGprs.SetMccAddress(mccAddress, mccNonHttpPort);
 
-                UpdateFleetAndVehicle(fleetId, vehicleId);
-
                 Dictionary<InterfaceType, int> channels = new Dictionary<InterfaceType, int>();
                 // -2 means the setting is absent, so that interface's channel is left as it is.
                 int channel = _preconfiguredMccData["LogisticsChannel", -2];
@@ -329,6 +327,7 @@ namespace MelbeMex.Transport.CE.Core.Security
                 if (channel != -2)
                     channels.Add(InterfaceType.DrvPts, channel);
                 UpdateInterfaceChannels(channels);
+                UpdateFleetAndVehicle(fleetId, vehicleId);
             }
 
             // Starts the watchdog at once, so a queue loaded from disk is sent again if nothing
@@ -883,8 +882,8 @@ namespace MelbeMex.Transport.CE.Core.Security
                             }
                         }
 
-                        SaveGprsQueue();
-                        SaveSatelliteQueue();
+                        lock (_queuedPackets) SaveGprsQueue();
+                        lock (_queuedSatellitePackets) SaveSatelliteQueue();
                         SendNextPacketSatellite();
                     }
                 }
@@ -1193,13 +1192,13 @@ namespace MelbeMex.Transport.CE.Core.Security
                         if (_m16.GetSatelliteStatusData.modemState >= SatelliteStatusData.BeamModemState_Enum._MailBoxCheck)
                         {
                             irPacket.SequenceNumber = _mccGprs.NextSequenceId();
+                            // Stored before handing the packet over, as the confirmation may come
+                            // at once. SatelliteIridiumMCCTxdResult matches confirmations against
+                            // this value.
+                            _satelliteMccSequenceID = irPacket.SequenceNumber;
                             _log.DebugFormat("sending next satellite mcc packet type:{0}, length:{1}, Queue size:{2}, SequenceId:{3}", irPacket.cMessageType, irPacket.Payload.Length, _queuedSatelliteIridiumPackets.Count, irPacket.SequenceNumber);
                             _m16.SendSatelliteTxdDataPacket(irPacket);
                             UISafeInvoker.Instance.BeginInvoke(new MethodCallInvoker(SafePacketSent), DateTime.Now, irPacket.cMessageType);
-                            // Stored only after handing the packet over.
-                            // SatelliteIridiumMCCTxdResult matches confirmations against this
-                            // value.
-                            _satelliteMccSequenceID = irPacket.SequenceNumber;
                         }
                     }
                     else

@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using MelbeMex.Stubs.Phone;
+using MelbeMex.Sys.Config;
+using MelbeMex.Sys.Services;
+using MelbeMex.Transport.CE.API;
+using MelbeMex.Transport.CE.Core.M16;
+using MelbeMex.Transport.CE.Core.Security;
+using MelbeMex.Transport.GenericProtocol;
+using MelbeMex.Transport.GenericProtocol.OldProtocol;
+using Xunit;
+using static MelbeMex.Transport.CE.Core.M16.MCC_Iridium_Protocols;
+using static MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
+
+namespace MelbeMex.Transport.CE.Core.Tests
+{
+	/// <summary>
+	/// The "Mcc" service with the MSTP data handler, a loopback UDP peer as the MCC, an in-process
+	/// M16 and the phone stand-in.
+	/// </summary>
+	public class InterfaceCommsTests : IDisposable
+	{
+		/// <summary>The M16 service: properties from Values, events kept to raise, satellite packets recorded.</summary>
+		private class M16 : RealProxy, IRemotingTypeInfo
+		{
+			public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+			public readonly BlockingCollection<Iridium_MCC_Packet> Sent = new BlockingCollection<Iridium_MCC_Packet>();
+			private readonly Dictionary<string, Delegate> _events = new Dictionary<string, Delegate>();
+
+			public M16() : base(typeof(IM16Service)) { Values["IsOnWatchList"] = WatchListStatus.No; }
+			public string TypeName { get; set; }
+			public bool CanCastTo(Type type, object o) { return true; }
+
+			public override IMessage Invoke(IMessage msg)
+			{
+				IMethodCallMessage call = (IMethodCallMessage)msg;
+				object value = null;
+				if (call.MethodName.StartsWith("add_"))
+					_events[call.MethodName.Substring(4)] = (Delegate)call.Args[0];
+				else if (call.MethodName.StartsWith("get_"))
+					Values.TryGetValue(call.MethodName.Substring(4), out value);
+				else if (call.MethodName == "SendSatelliteTxdDataPacket")
+					Sent.Add((Iridium_MCC_Packet)call.Args[0]);
+				return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
+			}
+
+			public void Raise(string name, params object[] args) { _events[name].DynamicInvoke(args); }
+		}
+
+		/// <summary>The MSTP data handler as the MSTP interface, sending what a test gives it.</summary>
+		private class Handler : MstpDataHandler
+		{
+			public override InterfaceType InterfaceType { get { return InterfaceType.Mstp; } }
+			public void Send(MCCPacketType type, params byte[] data) { SendMessageToMcc(data, type, false); }
+		}
+
+		private const int Unit = 5 * 256 + 11;
+		private readonly UdpClient _peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+		private IPEndPoint _unit;
+		private byte _sequence;
+		private InterfaceCommsService _service;
+		private Handler _handler;
+		private M16 _m16;
+		private PhoneStandIn _phone;
+
+		static InterfaceCommsTests()
+		{
+			UISafeInvoker invoker = null;
+			ManualResetEvent ready = new ManualResetEvent(false);
+			Thread ui = new Thread(() => { invoker = new UISafeInvoker(new Control()); ready.Set(); Application.Run(); });
+			ui.IsBackground = true;
+			ui.Start();
+			ready.WaitOne();
+			// As in the program, the invoker runs on a live message loop (an earlier test's may have ended).
+			typeof(UISafeInvoker).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, invoker);
+		}
+
+		public InterfaceCommsTests()
+		{
+			Clean();
+		}
+
+		public void Dispose()
+		{
+			Stop();
+			if (_phone != null)
+				_phone.Dispose();
+			_peer.Close();
+			foreach (string name in new[] { "M16", "Mcc", "Phone" })
+				ServicesList.Instance.Remove(name);
+			Clean();
+		}
+
+		private static string Beside(string name)
+		{
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+		}
+
+		private static void Clean()
+		{
+			foreach (string name in new[] { "packets.bin", "packetsSatellite.bin", "MobileIds.dat", "gprs" })
+				File.Delete(Beside(name));
+		}
+
+		private static int QueueFile()
+		{
+			return BitConverter.ToInt32(File.ReadAllBytes(Beside("packets.bin")), 0);
+		}
+
+		/// <summary>Starts the service as the program does, MCC_InitData giving the peer, fleet 5 and the MSTP channel 7.</summary>
+		private void Start(int vehicle = 11, string satelliteTypes = "")
+		{
+			_m16 = new M16();
+			ServicesList.Instance.Add("M16", (IService)_m16.GetTransparentProxy());
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(string.Format("<Service><MCC_InitData IPEndpoint='{0}' Port='0' FleetId='5' VehicleId='{1}' MstpChannel='7'/><Custom>{2}</Custom></Service>",
+				_peer.Client.LocalEndPoint, vehicle, satelliteTypes));
+			_service = new InterfaceCommsService();
+			_service.Initialise("Mcc", new XmlConfigSection(doc.DocumentElement));
+			_handler = new Handler();
+			_handler.Initialise("MccDataHandler", new XmlConfigSection(null));
+			_service.AddProvider(_handler);
+			ServicesList.Instance.Add("Mcc", _service);
+			_service.Run();
+		}
+
+		private void Stop()
+		{
+			if (_service != null)
+				_service.Dispose();
+		}
+
+		/// <summary>The next data packet from the unit other than the handler's keep-alives ("RJ..."), which are acked.</summary>
+		private IMccPacket Next(bool ack = true, int ms = 3000)
+		{
+			_peer.Client.ReceiveTimeout = ms;
+			while (true)
+			{
+				IMccPacket packet = MccPackets.DecodeMccPacket(_peer.Receive(ref _unit));
+				if (packet.PacketType == MccPacketType.Ack)
+					continue;
+				bool keepAlive = packet.Payload[0] == 'R' && packet.Payload.Length > 1;
+				if (ack || keepAlive)
+					Send(MccPackets.CreateMccAckPacket(packet.Channel, packet.UnitId, packet.SequenceNumber));
+				if (!keepAlive)
+					return packet;
+			}
+		}
+
+		/// <summary>The payload in hex; a predefined function result as "Q" id ":" result.</summary>
+		private static string Show(IMccPacket packet)
+		{
+			byte[] data = packet.Payload;
+			return data[0] == 'Q' ? "Q" + data[33] + ":" + BitConverter.ToString(data, 37, data.Length - 38) : BitConverter.ToString(data);
+		}
+
+		private void Send(IMccPacket packet)
+		{
+			byte[] data = packet.ToByteArray;
+			_peer.Send(data, data.Length, _unit);
+		}
+
+		private void Mcc(PredefinedFunction function)
+		{
+			Send(new MCCPacket(new byte[] { (byte)'Q', (byte)function, 1, 0, 0 }, 1, 1, (byte)MCCLayer.MccPacketType.Data) { iSequenceNumber = ++_sequence, iUnitId = Unit });
+		}
+
+		[Theory]
+		[InlineData(11, 1)]
+		[InlineData(12, 0)]
+		public void QueueGoesOneAtATimeAndAfterARestartOnlyForTheSameVehicle(int vehicle, int resent)
+		{
+			Start();
+			_handler.Send(MCCPacketType.Driver, 1);
+			_handler.Send(MCCPacketType.Driver, 2);
+			IMccPacket first = Next(false);
+			Assert.Equal(new object[] { "01", 7, Unit }, new object[] { Show(first), first.Channel, first.UnitId });
+			Assert.Throws<SocketException>(() => Next(false, 300));
+			Send(MccPackets.CreateMccAckPacket(7, Unit, first.SequenceNumber));
+			Assert.Equal("02", Show(Next(false)));
+			Stop();
+
+			Start(vehicle);
+			if (resent == 1)
+				Assert.Equal("02", Show(Next(false)));
+			else
+				Assert.Throws<SocketException>(() => Next(false, 500));
+			Assert.Equal(resent, QueueFile());
+			Assert.EndsWith("5|" + vehicle, File.ReadAllText(Beside("MobileIds.dat")).Trim());
+		}
+
+		/// <summary>The head's 'R' payload is acked but stays queued (the MSTP handler keeps keep-alives).</summary>
+		[Theory]
+		[InlineData(PredefinedFunction.RemoveMccPacket, "52,52,02,Q2:02-00-00-00,Q3:52,Q4:01,Q5:01")]
+		[InlineData(PredefinedFunction.DropMccQueue, "52,52,Q1:01")]
+		public void PredefinedFunctionsWorkOnTheQueue(PredefinedFunction last, string wire)
+		{
+			Start();
+			_handler.Send(MCCPacketType.Driver, (byte)'R');
+			_handler.Send(MCCPacketType.Driver, 2);
+			List<string> seen = new List<string> { Show(Next()) };
+			foreach (PredefinedFunction function in new[] { PredefinedFunction.MccQueueCount, PredefinedFunction.GetFirstMccPacket, PredefinedFunction.SendNextMccPacket, last })
+				Mcc(function);
+			while (seen.Count < wire.Split(',').Length)
+				seen.Add(Show(Next()));
+			Assert.Equal(wire, string.Join(",", seen));
+			Assert.Throws<SocketException>(() => Next(true, 500));
+			Assert.Equal(0, QueueFile());
+		}
+
+		[Fact]
+		public void UrgentAndKeepAlivePacketsBypassTheQueue()
+		{
+			Start();
+			_handler.Send(MCCPacketType.Driver, (byte)'R');
+			_handler.Send(MCCPacketType.Driver, 2);
+			List<string> seen = new List<string> { Show(Next()) };
+			_handler.Send(MCCPacketType.Urgent, 3);
+			_handler.Send(MCCPacketType.KeepAlive, (byte)'R');
+			Assert.Equal(2, QueueFile());
+			for (int i = 0; i < 3; i++)
+				seen.Add(Show(Next()));
+			Assert.Equal("52,03,52,02", string.Join(",", seen));
+		}
+
+		[Fact]
+		public void NothingIsSentOrReceivedWhileOnTheWatchList()
+		{
+			Start();
+			_handler.Send(MCCPacketType.Driver, 1);
+			Assert.Equal("01", Show(Next()));
+			_m16.Values["IsOnWatchList"] = WatchListStatus.Yes;
+			_handler.Send(MCCPacketType.Driver, 2);
+			Mcc(PredefinedFunction.MccQueueCount);
+			Assert.Throws<SocketException>(() => Next(true, 500));
+			_m16.Values["IsOnWatchList"] = WatchListStatus.No;
+			_m16.Raise("OnWatchListChanged", WatchListStatus.No);
+			Mcc(PredefinedFunction.MccQueueCount);
+			Assert.Equal("Q2:00-00-00-00", Show(Next()));
+		}
+
+		[Fact]
+		public void WithGprsDownSatelliteTypesGoInModemPartsAndBackToGprsWhenItReturns()
+		{
+			_phone = new PhoneStandIn();
+			_phone.Initialise("Phone", new XmlConfigSection(null));
+			ServicesList.Instance.Add("Phone", _phone);
+			Start(11, "<Type>Driver</Type>");
+			byte[] status = new byte[28];
+			status[0] = 1;
+			status[2] = (byte)SatelliteStatusData.BeamModemState_Enum._Active;
+			status[27] = 13;
+			_m16.Values["GetSatelliteStatusData"] = new SatelliteStatusData();
+			((SatelliteStatusData)_m16.Values["GetSatelliteStatusData"]).Decode(status);
+			_handler.Send(MCCPacketType.Driver, (byte)'R');
+			Assert.Equal("52", Show(Next()));
+			File.WriteAllText(Beside("gprs"), "0");
+
+			byte[] message = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
+			List<string> parts = new List<string>();
+			List<byte> sent = new List<byte>();
+			Iridium_MCC_Packet part;
+			for (int i = 0; i < 5; i++)
+			{
+				Assert.True(_m16.Sent.TryTake(out part, 2000));
+				parts.Add(string.Format("{0}/{1}.{2}/{3}:{4}", part.iPacketNumber, part.iPacketTotal, part.IridiPacketNo, part.IridiPacketTotal, part.Payload.Length));
+				sent.AddRange(part.Payload);
+				Assert.Equal(new object[] { MCCPacketType.Driver, 7, (uint)Unit }, new object[] { part.cMessageType, part.Channel, part.iUnitId });
+				_m16.Raise("OnSatelliteMCCPacketTxdResult", true, (int)part.SequenceNumber);
+				if (i == 0)
+					_handler.Send(MCCPacketType.Driver, message);
+			}
+			Assert.Equal("1/1.1/1:1,1/2.1/2:330,1/2.2/2:330,2/2.1/2:330,2/2.2/2:10", string.Join(",", parts));
+			Assert.Equal(new[] { (byte)'R' }.Concat(message), sent);
+
+			_handler.Send(MCCPacketType.Driver, 2);
+			Assert.True(_m16.Sent.TryTake(out part, 2000));
+			File.WriteAllText(Beside("gprs"), "1");
+			Assert.Equal("02", Show(Next()));
+		}
+	}
+}
