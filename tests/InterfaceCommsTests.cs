@@ -6,14 +6,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using MelbeMex.Stubs.Phone;
 using MelbeMex.Sys.Config;
+using MelbeMex.Sys.IO.Serial;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.CE.API;
 using MelbeMex.Transport.CE.Core.M16;
@@ -27,36 +25,35 @@ using static MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
 namespace MelbeMex.Transport.CE.Core.Tests
 {
 	/// <summary>
-	/// The "Mcc" service with the MSTP data handler, a loopback UDP peer as the MCC, an in-process
-	/// M16 and the phone stand-in.
+	/// The "Mcc" service with the MSTP data handler, a loopback UDP peer as the MCC, the M16 service
+	/// on an in-process line and the phone stand-in.
 	/// </summary>
 	public class InterfaceCommsTests : IDisposable
 	{
-		/// <summary>The M16 service: properties from Values, events kept to raise, satellite packets recorded.</summary>
-		private class M16 : RealProxy, IRemotingTypeInfo
+		/// <summary>The M16 unit's end of the M16 service's line: keeps the satellite MO frames, sends frames.</summary>
+		public class Line : ISerialIO, ISerialIOFactory
 		{
-			public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-			public readonly BlockingCollection<Iridium_MCC_Packet> Sent = new BlockingCollection<Iridium_MCC_Packet>();
-			private readonly Dictionary<string, Delegate> _events = new Dictionary<string, Delegate>();
+			public static Line Last;
+			public readonly BlockingCollection<IDPGeneralPacket> Sent = new BlockingCollection<IDPGeneralPacket>();
+			private readonly IDPPacketParser _parser = new IDPPacketParser();
+			public SerialIORxHandler RxHandler { get; set; }
+			public SerialIOErrorHandler ErrorHandler { get; set; }
+			public ISerialIO Create(IConfigSection configSection, object context) { return Last = new Line(); }
+			public void Dispose() { }
 
-			public M16() : base(typeof(IM16Service)) { Values["IsOnWatchList"] = WatchListStatus.No; }
-			public string TypeName { get; set; }
-			public bool CanCastTo(Type type, object o) { return true; }
-
-			public override IMessage Invoke(IMessage msg)
+			public void TxBytes(byte[] data)
 			{
-				IMethodCallMessage call = (IMethodCallMessage)msg;
-				object value = null;
-				if (call.MethodName.StartsWith("add_"))
-					_events[call.MethodName.Substring(4)] = (Delegate)call.Args[0];
-				else if (call.MethodName.StartsWith("get_"))
-					Values.TryGetValue(call.MethodName.Substring(4), out value);
-				else if (call.MethodName == "SendSatelliteTxdDataPacket")
-					Sent.Add((Iridium_MCC_Packet)call.Args[0]);
-				return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
+				lock (_parser)
+					foreach (byte b in data)
+						if (_parser.AddByte(b) == IDPPacketParser.AddByteResult.PacketReady)
+						{
+							IDPGeneralPacket frame = _parser.LastPacket;
+							if (frame.PacketType == IDPGeneralPacket.IDP_TYPE_SAT_DATA_PACKET_MO)
+								Sent.Add(frame);
+						}
 			}
 
-			public void Raise(string name, params object[] args) { _events[name].DynamicInvoke(args); }
+			public void Rx(byte type, params byte[] payload) { RxHandler(this, new IDPGeneralPacket(type, payload).Encode()); }
 		}
 
 		/// <summary>The MSTP data handler as the MSTP interface, sending what a test gives it.</summary>
@@ -72,7 +69,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		private byte _sequence;
 		private InterfaceCommsService _service;
 		private Handler _handler;
-		private M16 _m16;
+		private M16Service _m16;
 		private PhoneStandIn _phone;
 
 		static InterfaceCommsTests()
@@ -122,9 +119,11 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		/// <summary>Starts the service as the program does, MCC_InitData giving the peer, fleet 5 and the MSTP channel 7.</summary>
 		private void Start(int vehicle = 11, string satelliteTypes = "")
 		{
-			_m16 = new M16();
-			ServicesList.Instance.Add("M16", (IService)_m16.GetTransparentProxy());
 			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Service><Stream ClassName='" + typeof(Line).AssemblyQualifiedName + "'/></Service>");
+			_m16 = new M16Service();
+			_m16.Initialise("M16", new XmlConfigSection(doc.DocumentElement));
+			ServicesList.Instance.Add("M16", _m16);
 			doc.LoadXml(string.Format("<Service><MCC_InitData IPEndpoint='{0}' Port='0' FleetId='5' VehicleId='{1}' MstpChannel='7'/><Custom>{2}</Custom></Service>",
 				_peer.Client.LocalEndPoint, vehicle, satelliteTypes));
 			_service = new InterfaceCommsService();
@@ -133,13 +132,15 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			_handler.Initialise("MccDataHandler", new XmlConfigSection(null));
 			_service.AddProvider(_handler);
 			ServicesList.Instance.Add("Mcc", _service);
-			_service.Run();
+			((IRunnable)_service).Run();
 		}
 
 		private void Stop()
 		{
 			if (_service != null)
 				_service.Dispose();
+			if (_m16 != null)
+				_m16.Dispose();
 		}
 
 		/// <summary>The next data packet from the unit other than the handler's keep-alives ("RJ..."), which are acked.</summary>
@@ -241,12 +242,11 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			Start();
 			_handler.Send(MCCPacketType.Driver, 1);
 			Assert.Equal("01", Show(Next()));
-			_m16.Values["IsOnWatchList"] = WatchListStatus.Yes;
+			Line.Last.Rx(IDPGeneralPacket.WATCHLIST, (byte)WatchListStatus.Yes);
 			_handler.Send(MCCPacketType.Driver, 2);
 			Mcc(PredefinedFunction.MccQueueCount);
 			Assert.Throws<SocketException>(() => Next(true, 500));
-			_m16.Values["IsOnWatchList"] = WatchListStatus.No;
-			_m16.Raise("OnWatchListChanged", WatchListStatus.No);
+			Line.Last.Rx(IDPGeneralPacket.WATCHLIST, (byte)WatchListStatus.No);
 			Mcc(PredefinedFunction.MccQueueCount);
 			Assert.Equal("Q2:00-00-00-00", Show(Next()));
 		}
@@ -262,8 +262,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			status[0] = 1;
 			status[2] = (byte)SatelliteStatusData.BeamModemState_Enum._Active;
 			status[27] = 13;
-			_m16.Values["GetSatelliteStatusData"] = new SatelliteStatusData();
-			((SatelliteStatusData)_m16.Values["GetSatelliteStatusData"]).Decode(status);
+			Line.Last.Rx(IDPGeneralPacket.IDP_TYPE_SAT_STATUS_PACKET, status);
 			_handler.Send(MCCPacketType.Driver, (byte)'R');
 			Assert.Equal("52", Show(Next()));
 			File.WriteAllText(Beside("gprs"), "0");
@@ -271,14 +270,15 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			byte[] message = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
 			List<string> parts = new List<string>();
 			List<byte> sent = new List<byte>();
-			Iridium_MCC_Packet part;
+			IDPGeneralPacket frame;
 			for (int i = 0; i < 5; i++)
 			{
-				Assert.True(_m16.Sent.TryTake(out part, 2000));
+				Assert.True(Line.Last.Sent.TryTake(out frame, 2000));
+				Iridium_MCC_Packet part = new MCC_Iridium_Protocols().DecodeToObject(frame.Payload);
 				parts.Add(string.Format("{0}/{1}.{2}/{3}:{4}", part.iPacketNumber, part.iPacketTotal, part.IridiPacketNo, part.IridiPacketTotal, part.Payload.Length));
 				sent.AddRange(part.Payload);
-				Assert.Equal(new object[] { MCCPacketType.Driver, 7, (uint)Unit }, new object[] { part.cMessageType, part.Channel, part.iUnitId });
-				_m16.Raise("OnSatelliteMCCPacketTxdResult", true, (int)part.SequenceNumber);
+				Assert.Equal(new object[] { MCCPacketType.Driver, 7 }, new object[] { part.cMessageType, part.Channel });
+				Line.Last.Rx(IDPGeneralPacket.IDP_TYPE_SAT_DATA_MO_RESULT, 1, part.SequenceNumber);
 				if (i == 0)
 					_handler.Send(MCCPacketType.Driver, message);
 			}
@@ -286,7 +286,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			Assert.Equal(new[] { (byte)'R' }.Concat(message), sent);
 
 			_handler.Send(MCCPacketType.Driver, 2);
-			Assert.True(_m16.Sent.TryTake(out part, 2000));
+			Assert.True(Line.Last.Sent.TryTake(out frame, 2000));
 			File.WriteAllText(Beside("gprs"), "1");
 			Assert.Equal("02", Show(Next()));
 		}

@@ -19,7 +19,7 @@ using MelbeMex.Sys.IO;
 
 namespace MelbeMex.Transport.CE.Core.Security
 {
-    public class InterfaceCommsService : IService
+    public class InterfaceCommsService : IService, IRunnable
     {
         private ResponseTimer _timer;
         private const string VS_IDS_FILE = "MobileIds.dat";
