@@ -26,37 +26,37 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.OldProtocol;
 using Xunit;
 
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute { }
-}
-
 namespace MelbeMex.Transport.CE.Core.Tests
 {
     /// <summary>
-    /// UISafeInvoker.Instance, the first invoker made, raises the code's events: made as the test
-    /// assembly loads, on a UI thread living for the whole run (as the start program's), so a test
-    /// ending its own UI thread leaves it alive. Mono posts other threads' ExitThread to this first
-    /// UI thread, so its loop is started again.
+    /// UISafeInvoker.Instance raises the code's events; other tests leave theirs on ended loops or
+    /// closed windows, so it is set to this one, on a UI thread living for the run. Mono posts
+    /// other threads' ExitThread to the first UI thread, so the loop starts again.
     /// </summary>
     internal static class UiThread
     {
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Start()
+        private static readonly UISafeInvoker Invoker = Start();
+
+        private static UISafeInvoker Start()
         {
+            UISafeInvoker invoker = null;
             ManualResetEvent ready = new ManualResetEvent(false);
-            Thread ui = new Thread(() => { new UISafeInvoker(new Control()); ready.Set(); while (true) Application.Run(); });
-            ui.SetApartmentState(ApartmentState.STA);
+            Thread ui = new Thread(() => { invoker = new UISafeInvoker(new Control()); ready.Set(); while (true) Application.Run(); });
             ui.IsBackground = true;
             ui.Start();
-            ready.WaitOne(10000);
+            ready.WaitOne();
+            return invoker;
+        }
+
+        public static void Use()
+        {
+            typeof(UISafeInvoker).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Invoker);
         }
 
         /// <summary>Returns once the calls queued so far have run.</summary>
         public static void Flush()
         {
-            UISafeInvoker.Instance.Invoke(_ => { });
+            Invoker.Invoke(_ => { });
         }
     }
 
@@ -122,6 +122,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 
             public Unit(bool gprs = true, bool run = true)
             {
+                UiThread.Use();
                 Cleanup();
                 string status = Path.GetTempPath() + "mstp-status.txt", phone = Path.GetTempPath() + "mstp-phone.txt";
                 File.WriteAllText(status, "CustomerBuild=2.5 Cust\nBattery=12.6\n");
