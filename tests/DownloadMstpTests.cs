@@ -53,8 +53,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
         [InlineData("030100010400", 0, "", null)]
         public void VersionsReplyDownloadsTheNewerFile(string versions, int badSegment, string requests, string kept)
         {
-            if (UISafeInvoker.Instance == null)
-                new UISafeInvoker(new Control());
+            UiThread.Use();
             XmlDocument doc = new XmlDocument();
             doc.LoadXml("<Provider DownloadFolder='" + _folder + "'/>");
             DownloadUpdateService service = new DownloadUpdateService();

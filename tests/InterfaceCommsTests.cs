@@ -72,20 +72,9 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		private M16Service _m16;
 		private PhoneStandIn _phone;
 
-		static InterfaceCommsTests()
-		{
-			UISafeInvoker invoker = null;
-			ManualResetEvent ready = new ManualResetEvent(false);
-			Thread ui = new Thread(() => { invoker = new UISafeInvoker(new Control()); ready.Set(); Application.Run(); });
-			ui.IsBackground = true;
-			ui.Start();
-			ready.WaitOne();
-			// As in the program, the invoker runs on a live message loop (an earlier test's may have ended).
-			typeof(UISafeInvoker).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, invoker);
-		}
-
 		public InterfaceCommsTests()
 		{
+			UiThread.Use();
 			Clean();
 		}
 
