@@ -3,6 +3,7 @@ using System.IO;
 using log4net;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.IO;
+using MelbeMex.Transport.CE.Core.Services;
 
 namespace MelbeMex.Services.DownloadUpdates
 {
@@ -14,13 +15,12 @@ namespace MelbeMex.Services.DownloadUpdates
     /// checksum and CRC-32 match the verify. Settings: DownloadFolder (default "Downloads" beside
     /// the program) and FileName (default the provider name + ".bin").
     /// </summary>
-    public class DownloadUpdateProvider : IDownloadUpdateProvider
+    public class DownloadUpdateProvider : ProviderBase, IDownloadUpdateProvider
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(DownloadUpdateProvider));
         private static readonly uint[] _crcTable = CreateCrcTable();
 
         private readonly object _sync = new object();
-        private string _name;
         private string _fileName;
         private string _partFileName;
         private DownloadUpdateState _state = DownloadUpdateState.Waiting;
@@ -32,12 +32,7 @@ namespace MelbeMex.Services.DownloadUpdates
         public event DownloadSegment OnDownloadSegment;
         public event VerifyDownload OnRetrieveVerify;
 
-        public string Name
-        {
-            get { return _name; }
-        }
-
-        public string Description
+        public override string Description
         {
             get { return "Download of " + _name; }
         }
@@ -47,9 +42,9 @@ namespace MelbeMex.Services.DownloadUpdates
             get { return _state; }
         }
 
-        public void Initialise(string name, IConfigSection configSection)
+        public override void Initialise(string name, IConfigSection configSection)
         {
-            _name = name;
+            base.Initialise(name, configSection);
             string folder = SatelliteFile.ResolveFileName(configSection["DownloadFolder", "Downloads"]);
             Directory.CreateDirectory(folder);
             _fileName = Path.Combine(folder, configSection["FileName", name + ".bin"]);
@@ -196,30 +191,6 @@ namespace MelbeMex.Services.DownloadUpdates
                 table[i] = c;
             }
             return table;
-        }
-
-        public void Dispose()
-        {
-        }
-
-        public string VersionNumber
-        {
-            get { return string.Format("{0}.{1}", MajorNumber, MinorNumber); }
-        }
-
-        public int MajorNumber
-        {
-            get { return GetType().Assembly.GetName().Version.Major; }
-        }
-
-        public int MinorNumber
-        {
-            get { return GetType().Assembly.GetName().Version.Minor; }
-        }
-
-        public DateTime Date
-        {
-            get { return new FileInfo(GetType().Assembly.ManifestModule.FullyQualifiedName).CreationTime; }
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.Loader;
-using MelbeMex.Sys.Services;
+using MelbeMex.Transport.CE.Core.Services;
 
 namespace MelbeMex.Sys.IO.Serial
 {
@@ -9,24 +9,18 @@ namespace MelbeMex.Sys.IO.Serial
     /// A serial port listed as a provider, so that a service (COMPortsService) hands it out by
     /// name: the factory its ClassName setting names creates the port from the provider's settings.
     /// </summary>
-    public class SerialIOProvider : IProvider, ISerialIO
+    public class SerialIOProvider : ProviderBase, ISerialIO
     {
-        private string _name;
         private ISerialIO _port;
 
-        public string Name
-        {
-            get { return _name; }
-        }
-
-        public string Description
+        public override string Description
         {
             get { return "Serial port " + _name; }
         }
 
-        public void Initialise(string name, IConfigSection configSection)
+        public override void Initialise(string name, IConfigSection configSection)
         {
-            _name = name;
+            base.Initialise(name, configSection);
             ISerialIOFactory factory = (ISerialIOFactory)TypeHelper.CreateConfiguredInstance(configSection, "ClassName");
             _port = factory.Create(configSection, this);
         }
@@ -48,30 +42,10 @@ namespace MelbeMex.Sys.IO.Serial
             _port.TxBytes(data);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             if (_port != null)
                 _port.Dispose();
-        }
-
-        public string VersionNumber
-        {
-            get { return string.Format("{0}.{1}", MajorNumber, MinorNumber); }
-        }
-
-        public int MajorNumber
-        {
-            get { return GetType().Assembly.GetName().Version.Major; }
-        }
-
-        public int MinorNumber
-        {
-            get { return GetType().Assembly.GetName().Version.Minor; }
-        }
-
-        public DateTime Date
-        {
-            get { return new System.IO.FileInfo(GetType().Assembly.ManifestModule.FullyQualifiedName).CreationTime; }
         }
     }
 }
