@@ -481,10 +481,13 @@ namespace MelbeMex.Transport.CE.Core.M16
 		/// </summary>
 		private void Raise(string name, Delegate handler, params object[] values)
 		{
-			string[] texts = new string[values.Length];
-			for (int i = 0; i < values.Length; i++)
-				texts[i] = Describe(values[i]);
-			_log.InfoFormat("M16 {0}({1})", name, string.Join(", ", texts));
+			if (_log.IsInfoEnabled)
+			{
+				string[] texts = new string[values.Length];
+				for (int i = 0; i < values.Length; i++)
+					texts[i] = Describe(values[i]);
+				_log.InfoFormat("M16 {0}({1})", name, string.Join(", ", texts));
+			}
 			if (handler != null)
 				handler.DynamicInvoke(values);
 		}
