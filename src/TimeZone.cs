@@ -291,7 +291,7 @@ namespace MelbeMex.Transport.CE.Core
 			TimeZone[] zones = EnumZones();
 			for (int i = 0; i < zones.Length; i++)
 			{
-				if (zones[i].Name == name)
+				if (string.Compare(zones[i].Name, name, true) == 0)
 					return zones[i];
 			}
 			// An unknown name throws instead of returning null.

@@ -189,8 +189,7 @@ namespace MelbeMex.Transport.CE.Core
             myDir = new DirectoryInfo(path);
             if(!myDir.Exists)
                myDir.Create();
-            // Returns the Exists value captured when the DirectoryInfo was built or last
-            // refreshed, so after Create it may still report the earlier state.
+            myDir.Refresh();
             return myDir.Exists;
         }
         #endregion
@@ -350,7 +349,7 @@ namespace MelbeMex.Transport.CE.Core
 				return 0;
 			// With maxInt 1 the only value Next can give is 0; if zero is also disallowed, or
 			// excludeInt is 0, the loop below never ends.
-			if(maxInt == 1 && excludeInt == 1)
+			if(maxInt == 1 && (!allowZero || excludeInt == 0))
 					return 0;            
 
             // Seeding from the current second means generators made in the same second repeat the

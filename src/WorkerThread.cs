@@ -7,8 +7,7 @@ namespace MelbeMex.Transport.CE.Core
     public class WorkerThread
     {
         /// <summary>
-        /// The returned event is set when the method finishes, but Run closes it straight after, so
-        /// callers must already be waiting or the handle may be disposed.
+        /// The returned event is set when the method finishes.
         /// </summary>
         public static AutoResetEvent Call( InvokedMethod method )
         {
@@ -34,7 +33,6 @@ namespace MelbeMex.Transport.CE.Core
                 // a waiter blocks forever.
                 Method();
                 WaitEvent.Set();
-                WaitEvent.Close();
             }
         }
     }

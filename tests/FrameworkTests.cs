@@ -100,6 +100,30 @@ namespace MelbeMex.Transport.CE.Core.Tests
         }
 
         [Fact]
+        public void ResponseTimerEntrySetAgainInItsBatchWaitsForItsNewTime()
+        {
+            ResponseTimer timer = new ResponseTimer(null);
+            List<object> fired = new List<object>();
+            timer.ResponseTimedOut += delegate(object cookie, object data)
+            {
+                lock (fired) fired.Add(cookie);
+                if (cookie.Equals("busy"))
+                    Thread.Sleep(200); // "a" and "b" fall due meanwhile and fire in one batch
+                else if (fired.Count == 2)
+                    timer.SetTimer(cookie.Equals("a") ? "b" : "a", null, 300);
+            };
+            timer.SetTimer("busy", null, 0);
+            Thread.Sleep(50);
+            timer.SetTimer("a", null, 10);
+            timer.SetTimer("b", null, 10);
+            Thread.Sleep(300);
+            Assert.Equal(2, fired.Count);
+            Thread.Sleep(300);
+            timer.Dispose();
+            Assert.Equal(3, fired.Count);
+        }
+
+        [Fact]
         public void ServiceBaseKeepsFirstProviderOfANameAndDisposesThem()
         {
             RecordingService service = new RecordingService();

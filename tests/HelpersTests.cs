@@ -170,6 +170,9 @@ namespace MelbeMex.Transport.CE.Core.Tests
             Assert.True(done.WaitOne(5000));
             Assert.NotEqual(0, ranOn);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, ranOn);
+            AutoResetEvent quick = WorkerThread.Call(delegate { });
+            Thread.Sleep(200);
+            Assert.True(quick.WaitOne(5000));
         }
 
         [Fact]

@@ -124,6 +124,20 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			((IRunnable)_service).Run();
 		}
 
+		/// <summary>Starts with the phone stand-in and the M16's satellite modem active.</summary>
+		private void StartWithSatellite(string satelliteTypes)
+		{
+			_phone = new PhoneStandIn();
+			_phone.Initialise("Phone", new XmlConfigSection(null));
+			ServicesList.Instance.Add("Phone", _phone);
+			Start(11, satelliteTypes);
+			byte[] status = new byte[28];
+			status[0] = 1;
+			status[2] = (byte)SatelliteStatusData.BeamModemState_Enum._Active;
+			status[27] = 13;
+			Line.Last.Rx(IDPGeneralPacket.IDP_TYPE_SAT_STATUS_PACKET, status);
+		}
+
 		private void Stop()
 		{
 			if (_service != null)
@@ -191,6 +205,20 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			Assert.EndsWith("5|" + vehicle, File.ReadAllText(Beside("MobileIds.dat")).Trim());
 		}
 
+		[Fact]
+		public void MessagesQueuedWhileAcksArriveGoOnceEach()
+		{
+			Start();
+			Thread sender = new Thread(() => { for (int i = 128; i < 208; i++, Thread.Sleep(1)) _handler.Send(MCCPacketType.Driver, (byte)i); });
+			sender.Start();
+			List<byte> seen = new List<byte>();
+			while (seen.Count < 80)
+				seen.Add(Next().Payload[0]);
+			sender.Join();
+			Assert.Throws<SocketException>(() => Next(true, 500));
+			Assert.Equal(Enumerable.Range(128, 80).Select(i => (byte)i), seen);
+		}
+
 		/// <summary>The head's 'R' payload is acked but stays queued (the MSTP handler keeps keep-alives).</summary>
 		[Theory]
 		[InlineData(PredefinedFunction.RemoveMccPacket, "52,52,02,Q2:02-00-00-00,Q3:52,Q4:01,Q5:01")]
@@ -211,6 +239,21 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		}
 
 		[Fact]
+		public void RemovedPacketIsGoneFromTheSavedQueue()
+		{
+			// the function's result goes by satellite, so only the removal itself saves packets.bin
+			StartWithSatellite("<Type>PreDefinedFunction2</Type>");
+			_handler.Send(MCCPacketType.Driver, (byte)'R');
+			Next();
+			File.WriteAllText(Beside("gprs"), "0");
+			Thread.Sleep(1000);
+			Mcc(PredefinedFunction.RemoveMccPacket);
+			IDPGeneralPacket frame;
+			Assert.True(Line.Last.Sent.TryTake(out frame, 2000));
+			Assert.Equal(0, QueueFile());
+		}
+
+		[Fact]
 		public void UrgentAndKeepAlivePacketsBypassTheQueue()
 		{
 			Start();
@@ -226,7 +269,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		}
 
 		[Fact]
-		public void NothingIsSentOrReceivedWhileOnTheWatchList()
+		public void OnlyTheLogoffIsSentWhileOnTheWatchList()
 		{
 			Start();
 			_handler.Send(MCCPacketType.Driver, 1);
@@ -235,6 +278,8 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			_handler.Send(MCCPacketType.Driver, 2);
 			Mcc(PredefinedFunction.MccQueueCount);
 			Assert.Throws<SocketException>(() => Next(true, 500));
+			_handler.Logout(0);
+			Assert.Equal((byte)'O', Next().Payload[0]);
 			Line.Last.Rx(IDPGeneralPacket.WATCHLIST, (byte)WatchListStatus.No);
 			Mcc(PredefinedFunction.MccQueueCount);
 			Assert.Equal("Q2:00-00-00-00", Show(Next()));
@@ -243,15 +288,9 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		[Fact]
 		public void WithGprsDownSatelliteTypesGoInModemPartsAndBackToGprsWhenItReturns()
 		{
-			_phone = new PhoneStandIn();
-			_phone.Initialise("Phone", new XmlConfigSection(null));
-			ServicesList.Instance.Add("Phone", _phone);
-			Start(11, "<Type>Driver</Type>");
-			byte[] status = new byte[28];
-			status[0] = 1;
-			status[2] = (byte)SatelliteStatusData.BeamModemState_Enum._Active;
-			status[27] = 13;
-			Line.Last.Rx(IDPGeneralPacket.IDP_TYPE_SAT_STATUS_PACKET, status);
+			XmlDocument services = new XmlDocument();
+			services.Load(Beside("Services.xml"));
+			StartWithSatellite(services.SelectSingleNode("//Service[@Name='Mcc']/Custom").InnerXml);
 			_handler.Send(MCCPacketType.Driver, (byte)'R');
 			Assert.Equal("52", Show(Next()));
 			File.WriteAllText(Beside("gprs"), "0");

@@ -204,13 +204,30 @@ namespace MelbeMex.Transport.CE.Core.Tests
 		[InlineData("02010A00010B1703", "10 Brightness must be 1 to 10")]
 		public void BadCommandIsAnsweredWithAnError(string hex, string error)
 		{
-			var bytes = new byte[hex.Length / 2];
-			for (int i = 0; i < bytes.Length; i++)
-				bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
-			_app.Send(bytes, bytes.Length, _shellApi);
+			SendHex(_app, hex);
 			var reply = Receive<ErrorMessagePacket>(_app);
 			Assert.StartsWith(error, reply.Command + " " + reply.Message);
 			Sync(_app);
+		}
+
+		[Fact]
+		public void EachDatagramIsReadOnItsOwn()
+		{
+			SendHex(_app, "020104000501"); // truncated
+			Send(new RequestDeviceInfoPacket(), _app2);
+			Assert.Equal(500, Receive<DeviceInfoPacket>(_app2).VehicleId);
+			SendHex(_app, "02016300000003");
+			Receive<ErrorMessagePacket>(_app);
+			SendHex(_app, "5A5A"); // stray bytes after an error
+			Assert.Equal("Error reading Shell API command: Unexpected byte 0x5A before a segment start", Receive<ErrorMessagePacket>(_app).Message);
+		}
+
+		void SendHex(UdpClient app, string hex)
+		{
+			var bytes = new byte[hex.Length / 2];
+			for (int i = 0; i < bytes.Length; i++)
+				bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+			app.Send(bytes, bytes.Length, _shellApi);
 		}
 
 		static void Hide(Type type, object o, string field, object value)

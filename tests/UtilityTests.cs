@@ -37,6 +37,14 @@ namespace MelbeMex.Transport.CE.Core.Tests
             Assert.Equal("Unknown", Utility.WinCeImageProduct);
         }
 
+        [Fact]
+        public void UtilityMakesAMissingDirectory()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Assert.True(Utility.MakeDirectory(path));
+            Directory.Delete(path);
+        }
+
         [Theory]
         [InlineData("M", 2)]
         [InlineData("y", 1)]

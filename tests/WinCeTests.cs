@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using MelbeMex.Stubs.WinCe;
 using MelbeMex.Sys;
@@ -45,6 +46,9 @@ namespace MelbeMex.Transport.CE.Core.Tests
                     int value = Utility.RandomInt(4, 2, false);
                     Assert.True(value == 1 || value == 3, value.ToString());
                 }
+                Task<int> onlyZero = Task.Run(() => Utility.RandomInt(1, 0, true) + Utility.RandomInt(1, 5, false));
+                Assert.True(onlyZero.Wait(5000));
+                Assert.Equal(0, onlyZero.Result);
             }
             finally
             {
@@ -87,7 +91,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
                 Assert.Equal("(GMT+10:00) Canberra, Melbourne, Sydney", aus.DisplayName);
                 Assert.Equal(new[] { 600, 600, 660 }, new[] { aus.Bias, aus.StandardBias, aus.DaylightBias });
                 TimeZone mexico = Array.Find(TimeZone.EnumZones(), z => z.StandardName == "Central Standard Time (Mexico)");
-                Assert.Same(mexico, TimeZone.FromName(mexico.Name));
+                Assert.Same(mexico, TimeZone.FromName("Central Standard Time (Mexico)"));
                 mexico.Set();
                 Assert.Same(mexico, TimeZone.CurrentTimeZone);
                 Assert.Equal(-6, Math.Round((Utility.GetLocalTime() - Utility.GetSystemTime()).TotalHours));

@@ -92,6 +92,12 @@ namespace MelbeMex.Sys.Threading
                 }
                 foreach (KeyValuePair<object, Entry> pair in due)
                 {
+                    // an entry set again by an earlier handler of this batch waits for its new time
+                    lock (_timers)
+                    {
+                        if (_timers.ContainsKey(pair.Key))
+                            continue;
+                    }
                     try
                     {
                         ResponseTimerEvent handler = ResponseTimedOut;

@@ -4,8 +4,8 @@ using MelbeMex.Sys.IO;
 namespace MelbeMex.Transport.GenericProtocol
 {
     /// <summary>
-    /// Rebuilds segments from a byte stream, one byte at a time, so a segment may span several
-    /// datagrams. After an error it resets itself and skips bytes until the next start byte.
+    /// Rebuilds segments from a byte stream, one byte at a time. After an error it resets itself
+    /// and skips bytes until the next start byte.
     /// </summary>
     public class SegmentLayerPacketParser
     {

@@ -352,6 +352,7 @@ namespace MelbeMex.Transport.CE.Core.Security
             _timer.ClearTimer(CLEAR_MCC_AND_RESEND_COOKIE);
 
             lock (_queuedPackets)
+            {
                 if (_queuedPackets.Count > 0)
                 {
                     Packet packet = _queuedPackets.Dequeue();
@@ -359,7 +360,8 @@ namespace MelbeMex.Transport.CE.Core.Security
                     SaveGprsQueue();
                 }
 
-            SendNextPacket();
+                SendNextPacket();
+            }
         }
 
         public void ResendLaskPacket()
@@ -719,12 +721,13 @@ namespace MelbeMex.Transport.CE.Core.Security
             }
             else if (function == PreDefinedFunction.PredefinedFunction.RemoveMccPacket)
             {
-                // Unlike PackedAcked, this does not save packets.bin, so the removed packet comes
-                // back after a restart.
                 lock (_queuedPackets)
                 {
                     if (_queuedPackets.Count > 0)
+                    {
                         _queuedPackets.Dequeue();
+                        SaveGprsQueue();
+                    }
                 }
                 SendNextPacket();
                 DataHandler.SendPredefinedFunctionResult(function, true, new byte[] {1 });
@@ -733,7 +736,7 @@ namespace MelbeMex.Transport.CE.Core.Security
 
         private void InterfaceOnSendMessageToMcc(byte[] data, int channel, MCCPacketType packetType, bool oldProtocol)
         {
-            if (_m16.IsOnWatchList == WatchListStatus.Yes)
+            if (_m16.IsOnWatchList == WatchListStatus.Yes && packetType != MCCPacketType.Logoff)
                 return;
 
             // Satellite is used only when GPRS is down, the type is configured for satellite, and

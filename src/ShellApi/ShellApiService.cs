@@ -250,6 +250,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 				{
 					_log.DebugFormat("Shell API received : {0}", StringHelper.GetBufferHexString(args.Data, true, false));
 				}
+				_parser.Reset();
 				for (int i = 0; i < args.Data.Length; i++)
 				{
 					// parse the packet bytes
