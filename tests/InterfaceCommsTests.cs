@@ -274,12 +274,13 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			Start();
 			_handler.Send(MCCPacketType.Driver, 1);
 			Assert.Equal("01", Show(Next()));
+			Assert.Throws<SocketException>(() => Next(true, 500)); // its ack is taken
 			Line.Last.Rx(IDPGeneralPacket.WATCHLIST, (byte)WatchListStatus.Yes);
 			_handler.Send(MCCPacketType.Driver, 2);
 			Mcc(PredefinedFunction.MccQueueCount);
-			Assert.Throws<SocketException>(() => Next(true, 500));
 			_handler.Logout(0);
 			Assert.Equal((byte)'O', Next().Payload[0]);
+			Assert.Throws<SocketException>(() => Next(true, 500));
 			Line.Last.Rx(IDPGeneralPacket.WATCHLIST, (byte)WatchListStatus.No);
 			Mcc(PredefinedFunction.MccQueueCount);
 			Assert.Equal("Q2:00-00-00-00", Show(Next()));
