@@ -211,15 +211,14 @@ namespace MelbeMex.Transport.CE.Core
 				}
 				else
 				{
-					_packetType = data[i++];
-
-					// The check needs room for the type and both length bytes.
-					if (data.Length < i + 3)
+					// The check needs room for the SOF, the type, both length bytes and the EOF.
+					if (data.Length < i + 4)
 					{
 						errorMessage = "Insufficient data to decode payload length";
 					}
 					else
 					{
+						_packetType = data[i++];
 						int payloadLength = Convert.ToInt32(data[i]) * 256 + Convert.ToInt32(data[i + 1]);
 						i += 2;
 						// The +1 leaves room for the EOF byte, so data[i] below stays in range.

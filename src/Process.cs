@@ -85,9 +85,9 @@ namespace MelbeMex.Transport.CE.Core
                 // Only 4 bytes are read here, matching the native DWORD size.
                 pcPriClassBase = GetUInt(aData, PriClassBaseOffset);
                 dwFlags = GetUInt(aData, dwFlagsOffset);
-                // Length is a byte count passed to Unicode.GetString, so 260 bytes give 130
-                // characters at most.
-                szExeFile = GetString(aData, ExeFileOffset, MAX_PATH);
+                // Length is a byte count passed to Unicode.GetString: MAX_PATH characters are
+                // twice as many bytes.
+                szExeFile = GetString(aData, ExeFileOffset, MAX_PATH * 2);
                 th32MemoryBase = GetUInt(aData, MemoryBaseOffset);
                 th32AccessKey = GetUInt(aData, AccessKeyOffset);
             }
@@ -258,7 +258,8 @@ namespace MelbeMex.Transport.CE.Core
 		{
 			// The handle field holds the PID, not an OS handle; 1 is PROCESS_TERMINATE.
 			IntPtr _handle=OpenProcess(1,false, (int)handle);
-			if((int)_handle!=-1)
+			// OpenProcess gives NULL when the process is gone or can't be opened.
+			if(_handle!=IntPtr.Zero)
 			{
 				TerminateProcess(_handle,0);
 				CloseHandle(_handle);
@@ -307,8 +308,8 @@ namespace MelbeMex.Transport.CE.Core
 				}
 				catch(Exception exc)
 				{
-					// Only the message is kept; the inner exception and stack trace are dropped,
-					// and the snapshot isn't closed on this path.
+					// Only the message is kept; the inner exception and stack trace are dropped.
+					CloseToolhelp32Snapshot(_handle);
 					throw new Exception("Exception: "+exc.Message);
 				}
 				CloseToolhelp32Snapshot(_handle); // close the snapshot

@@ -92,7 +92,7 @@ namespace MelbeMex.Transport.CE.Core
 			{
 				// Throws InvalidOperationException when the queue is empty. To dequeue without
 				// that risk, callers must lock SyncRoot themselves around the Count check and the
-				// Dequeue.
+				// Dequeue; SyncRoot is the wrapped queue's lock.
 				return _queue.Dequeue();
 			}
 		}
@@ -128,6 +128,14 @@ namespace MelbeMex.Transport.CE.Core
 			lock(_syncObj)
 			{
 				_queue.TrimToSize();
+			}
+		}
+
+        public override object SyncRoot
+		{
+			get
+			{
+				return _syncObj;
 			}
 		}
 

@@ -109,17 +109,22 @@ namespace MelbeMex.Transport.CE.Core
 				_buffer = LocalAlloc(LMEM_FIXED, 172);
 			}
 
+			~TIME_ZONE_INFORMATION()
+			{
+				LocalFree(_buffer);
+			}
+
             /// <summary>
             /// parse'a the string from the pointer
             /// </summary>
             /// <param name="index">index into the pointer's buffer</param>
-            /// <param name="length">length to extract</param>
+            /// <param name="length">length to extract in bytes</param>
             /// <returns></returns>
 			private string GetString(int index, int length)
 			{
 				// The text is cut at the first NUL, so any padding after the terminator is
 				// dropped.
-				string s = Marshal.PtrToStringUni(new IntPtr(_buffer.ToInt32() + index), length);
+				string s = Marshal.PtrToStringUni(new IntPtr(_buffer.ToInt32() + index), length / 2);
 				int nul = s.IndexOf(((char)0));
 				{
 					if (nul >= 0)
@@ -341,8 +346,10 @@ namespace MelbeMex.Transport.CE.Core
 							if (timeZones != null)
 								timeZones.Dispose();
 						}
-						_zones = new TimeZone[zones.Count];
-						zones.CopyTo(_zones);
+						// Filled before it is shared, so a caller outside the lock never sees empty slots.
+						TimeZone[] filled = new TimeZone[zones.Count];
+						zones.CopyTo(filled);
+						_zones = filled;
 					}
 				}
 			}
@@ -368,9 +375,9 @@ namespace MelbeMex.Transport.CE.Core
 				_tzi.StandardBias = zoneInfo.StandardBias;
 				_tzi.DaylightDate = zoneInfo.DaylightDate;
 				_tzi.StandardDate = zoneInfo.StandardDate;
-				// This data doesn't come from the registry...
+				// The names are not in the TZI value; they are the zone's Std and Dlt values.
 				_tzi.StandardName = name;
-				_tzi.DaylightName = name;
+				_tzi.DaylightName = _daylightName;
 			}
 			finally
 			{

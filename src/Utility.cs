@@ -267,10 +267,10 @@ namespace MelbeMex.Transport.CE.Core
         {
             int result = 0;
 
-            // IsNumeric accepts values such as "1.5" that Convert.ToInt32 cannot read, so this
-            // call can still throw FormatException.
+            // IsNumeric accepts values such as "1.5", so the text is read as the double that
+            // IsNumeric checked and rounded to the nearest integer.
             if (IsNumeric(stringNumber))
-                result = Convert.ToInt32(stringNumber);
+                result = Convert.ToInt32(Convert.ToDouble(stringNumber));
 
             return result; 
         }
@@ -337,6 +337,8 @@ namespace MelbeMex.Transport.CE.Core
             return (date1 - date2).Days;
         }
 
+        private static readonly Random _randomIntGenerator = new Random();
+
         // random index generator utility
         public static int RandomInt(int maxInt, //- NOT and end range, eg. Next(10) gives {0..9} only
                                     int excludeInt,// - excluded integer
@@ -347,17 +349,16 @@ namespace MelbeMex.Transport.CE.Core
 			// bound.
 			if(maxInt <= 0)
 				return 0;
-			// With maxInt 1 the only value Next can give is 0; if zero is also disallowed, or
-			// excludeInt is 0, the loop below never ends.
-			if(maxInt == 1 && (!allowZero || excludeInt == 0))
+			// With maxInt 1 the only value Next can give is 0, and with maxInt 2 also 1; the loop
+			// below never ends when each of them is disallowed or excluded.
+			if((maxInt == 1 && (!allowZero || excludeInt == 0)) || (maxInt == 2 && !allowZero && excludeInt == 1))
 					return 0;            
 
-            // Seeding from the current second means generators made in the same second repeat the
-            // same sequence.
-            Random randomIntGenerator = new Random(Utility.GetLocalTime().Second);   //- generator object with start
-                                                                               // seed based on the second of the full time
+            // One generator for every call, so calls within the same second give different numbers.
+            Random randomIntGenerator = _randomIntGenerator;
             bool randomInside = true;    //- used for the loop
             int randomIndex = 0;
+            lock(randomIntGenerator)
             while(randomInside)         //- generation cycle
             {
                 randomIndex = randomIntGenerator.Next(maxInt); //- A new integer
@@ -585,6 +586,7 @@ namespace MelbeMex.Transport.CE.Core
                     {
                         brightness = Convert.ToInt32(regKey.GetValue("BattBacklightLevel"));
                     }
+                    regKey.Close();
                 }
                 catch (Exception ex)
                 {
@@ -601,6 +603,7 @@ namespace MelbeMex.Transport.CE.Core
                 // source.
                 regKey.SetValue("ACBacklightLevel", value);
                 regKey.SetValue("BattBacklightLevel", value);
+                regKey.Close();
 
                 // The named event tells the backlight driver to reread the registry levels.
                 IntPtr _eventHandle = CreateEvent( null, false, false, "BackLightLevelChangeEvent" );

@@ -72,6 +72,7 @@ namespace MelbeMex.Transport.CE.Core
             // be the registry name (without the HKEY_LOCAL_MACHINE bit).
             _deviceHandle = ActivateDevice( portKey.Name.Remove( 0, portKey.Name.IndexOf( "\\" ) + 1 ), 0 );
             _log.InfoFormat( "deviceHandle = {0}", _deviceHandle );
+            portKey.Close();
 
 
             // A zero handle means the driver failed to load; the registry subkey is left behind,

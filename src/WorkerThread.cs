@@ -29,10 +29,15 @@ namespace MelbeMex.Transport.CE.Core
 
             public void Run()
             {
-                // An exception from the method ends the worker thread before the event is set, so
-                // a waiter blocks forever.
-                Method();
-                WaitEvent.Set();
+                // The event is set even when the method throws, so a waiter is not left blocked.
+                try
+                {
+                    Method();
+                }
+                finally
+                {
+                    WaitEvent.Set();
+                }
             }
         }
     }

@@ -65,6 +65,32 @@ namespace MelbeMex.Transport.CE.Core.Tests
         }
 
         [Fact]
+        public void ComPortForwarderStopsRetryingWhenDisposed()
+        {
+            // nothing answers on the remote COM port's config port (data port + 1) at first
+            TcpListener config = new TcpListener(IPAddress.Loopback, 0);
+            config.Start();
+            int port = ((IPEndPoint)config.LocalEndpoint).Port;
+            config.Stop();
+            ComPortForwarder forwarder = new ComPortForwarder();
+            forwarder.Initialise("ForwarderTests", Section("<Provider FactoryClassName='MelbeMex.Sys.IO.Serial.SerialIOFactory, MelbeMex.Transport.CE.Core'>"
+                + "<Stream ClassName='MelbeMex.Transport.CE.Core.IO.RemoteCOMPortSerialIOFactory, MelbeMex.Transport.CE.Core' IPEndpoint='127.0.0.1:" + (port - 1) + "'/>"
+                + "<VirtualPort PortNumber='7' Port='/tmp/melbemex-ports/VirtualCOM7'/></Provider>"));
+            forwarder.Dispose();
+            config = new TcpListener(IPAddress.Loopback, port);
+            config.Start();
+            try
+            {
+                System.Threading.Thread.Sleep(11000);
+                Assert.False(config.Pending());
+            }
+            finally
+            {
+                config.Stop();
+            }
+        }
+
+        [Fact]
         public void TcpGpsServiceCopiesSentencesToItsVirtualPort()
         {
             TcpListener gpsd = new TcpListener(IPAddress.Loopback, 0);

@@ -115,6 +115,49 @@ namespace MelbeMex.Transport.CE.Core.Tests
             }
         }
 
+        static int Watchdogs()
+        {
+            int count = 0;
+            foreach (string task in Directory.GetDirectories("/proc/self/task"))
+                try { if (File.ReadAllText(task + "/comm").Trim() == "Check GPS Data") count++; }
+                catch (IOException) { }
+            return count;
+        }
+
+        [Fact]
+        public void TcpGpsServiceKeepsOneWatchdogOverADropAndStopsRetryingWhenDisposed()
+        {
+            TcpListener gpsd = new TcpListener(IPAddress.Loopback, 0);
+            gpsd.Start();
+            int port = ((IPEndPoint)gpsd.LocalEndpoint).Port;
+            TcpGpsService gps = new TcpGpsService();
+            try
+            {
+                gps.Initialise("GPS", Section("<S><Stream IPEndpoint='127.0.0.1:" + port + "'/></S>"));
+                gpsd.AcceptTcpClient().Close();
+                using (TcpClient again = gpsd.AcceptTcpClient())
+                {
+                    Thread.Sleep(300);
+                    Assert.Equal(1, Watchdogs());
+                    gpsd.Stop();
+                }
+                // the reconnect is refused, so a retry waits 10 s; the service goes before it
+                Thread.Sleep(1000);
+                gps.Dispose();
+                gpsd = new TcpListener(IPAddress.Loopback, port);
+                gpsd.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                gpsd.Start();
+                Thread.Sleep(11000);
+                Assert.False(gpsd.Pending());
+                Assert.Equal(0, Watchdogs());
+            }
+            finally
+            {
+                gps.Dispose();
+                gpsd.Stop();
+            }
+        }
+
         [Fact]
         public void TcpGpsServiceReadsGpsdAndSeesItStop()
         {

@@ -106,6 +106,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
 
         [Theory]
         [InlineData(new byte[0], "No data specified")]
+        [InlineData(new byte[] { 0x44 }, "Insufficient data to decode payload length")]
         [InlineData(new byte[] { 1, 0x44, 0, 0 }, "Insufficient data to decode payload length")]
         [InlineData(new byte[] { 1, 0x44, 0, 5, 1, 4 }, "Insufficient data to decode payload correctly")]
         [InlineData(new byte[] { 1, 0x44, 0, 1, 7, 5 }, "EOF Marker was not found in frame data")]

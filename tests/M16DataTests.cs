@@ -61,6 +61,10 @@ namespace MelbeMex.Transport.CE.Core.Tests
             data.SetDistanceFormat(DistanceSpeed.KilometersPerHour);
             Assert.Contains("Odometer=100|VehicleSpeed=60|LastStatusReportOdometer=50", Info(data));
             Assert.Equal(hasGps, Info(data).EndsWith("|GPS Odometer=3"));
+
+            data.Parse(Hex(Head + Body + GForce));
+            data.SetDistanceFormat(DistanceSpeed.MilesPerHour);
+            Assert.DoesNotContain("GPS Odometer", Info(data));
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting;
@@ -184,6 +186,19 @@ namespace MelbeMex.Transport.CE.Core.Tests
 			Assert.Equal(driver, new { reply.DriverId, reply.LoginId, reply.PinNumber, reply.LastLogin, reply.DriverName });
 			_loggedIn = false;
 			Assert.Equal("User Not Logged In", Ask<ErrorMessagePacket>(request).Message);
+
+			// an app on another host is refused, whether or not a driver is logged in
+			_loggedIn = true;
+			IPAddress other = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+				.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+			if (other != null)
+				using (var remote = new UdpClient(new IPEndPoint(other, 0)))
+				{
+					remote.Client.ReceiveTimeout = 3000;
+					byte[] bytes = request.GetBytes();
+					remote.Send(bytes, bytes.Length, new IPEndPoint(other, _shellApi.Port));
+					Assert.Equal("Driver info is given to local apps only", Receive<ErrorMessagePacket>(remote).Message);
+				}
 		}
 
 		// The command sets M7 and M7R screens only; on Hardware_5080 it changes nothing and has no answer.

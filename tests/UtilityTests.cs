@@ -26,7 +26,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
             Assert.False(Utility.IsNumeric("12a"));
             Assert.Equal(-12.5m, Utility.StringToDecimal((-12.5m).ToString()));
             Assert.Equal(0m, Utility.StringToDecimal("x"));
-            Assert.Equal(new[] { 42, 0 }, new[] { Utility.StringToInt("42"), Utility.StringToInt("4x") });
+            Assert.Equal(new[] { 42, 0, 42 }, new[] { Utility.StringToInt("42"), Utility.StringToInt("4x"), Utility.StringToInt((41.75).ToString()) });
             Assert.Equal("012-345", Utility.FormattedBSB("12-345"));
             Assert.Equal("123-456", Utility.FormattedBSB("123 456"));
             Assert.Equal(typeof(Utility).Assembly.GetName().Version.ToString(), Utility.AssemblyVersion());

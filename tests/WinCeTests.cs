@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -31,7 +32,7 @@ namespace MelbeMex.Transport.CE.Core.Tests
         }
 
         [Fact]
-        public void ClockKeepsTheSetTimeAndSeedsRandomInt()
+        public void ClockKeepsTheSetTimeAndRandomIntDrawsFreshNumbers()
         {
             DateTime machine = DateTime.UtcNow, set = new DateTime(2031, 5, 6, 7, 8, 9);
             try
@@ -46,7 +47,11 @@ namespace MelbeMex.Transport.CE.Core.Tests
                     int value = Utility.RandomInt(4, 2, false);
                     Assert.True(value == 1 || value == 3, value.ToString());
                 }
-                Task<int> onlyZero = Task.Run(() => Utility.RandomInt(1, 0, true) + Utility.RandomInt(1, 5, false));
+                HashSet<int> drawn = new HashSet<int>();
+                for (int i = 0; i < 20; i++)
+                    drawn.Add(Utility.RandomInt(1000, -1, true));
+                Assert.True(drawn.Count > 2, drawn.Count.ToString());
+                Task<int> onlyZero = Task.Run(() => Utility.RandomInt(1, 0, true) + Utility.RandomInt(1, 5, false) + Utility.RandomInt(2, 1, false));
                 Assert.True(onlyZero.Wait(5000));
                 Assert.Equal(0, onlyZero.Result);
             }

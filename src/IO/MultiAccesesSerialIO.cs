@@ -81,12 +81,15 @@ namespace MelbeMex.Transport.CE.Core.IO
         #region IDisposable Members
 
         /// <summary>
-        /// Does not detach from the service's events, so the service keeps this instance alive and
-        /// keeps calling it.
+        /// Detaches from the service's events.
         /// </summary>
         public void Dispose()
         {
-            
+            if (_service != null)
+            {
+                _service.OnReceived -= new SerialIORxHandler(Service_OnReceived);
+                _service.OnError -= new SerialIOErrorHandler(Service_OnError);
+            }
         }
 
         #endregion

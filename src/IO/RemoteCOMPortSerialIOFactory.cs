@@ -93,7 +93,15 @@ namespace MelbeMex.Transport.CE.Core.IO
                                                 {
                                                     _log.InfoFormat("Creating RemoteCOMPortSerialIOFactory on {0}:{1}", address, dataPort);
                                                     TcpClient dataClient = new TcpClient();
-                                                    dataClient.Connect(new IPEndPoint(address, dataPort));
+                                                    try
+                                                    {
+                                                        dataClient.Connect(new IPEndPoint(address, dataPort));
+                                                    }
+                                                    catch
+                                                    {
+                                                        dataClient.Close();
+                                                        throw;
+                                                    }
                                                     return dataClient.GetStream();
                                                 }));
         }

@@ -83,7 +83,8 @@ namespace MelbeMex.Transport.CE.Core.IO
                 // if we created the stream
                 if (_createStreamCallback != null)
                 {
-                    // lose it so we recreate it on next Tx
+                    // close and lose it so we recreate it on next Tx
+                    ((Stream)ar.AsyncState).Close();
                     _stream = null;
                 }
                 if (_errorHandler != null)
@@ -110,7 +111,8 @@ namespace MelbeMex.Transport.CE.Core.IO
                     // if we created the stream
                     if (_createStreamCallback != null)
                     {
-                        // lose it so we recreate it on next Tx
+                        // close and lose it so we recreate it on next Tx
+                        stream.Close();
                         _stream = null;
                     }
                     if (_errorHandler != null)

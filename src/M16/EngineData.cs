@@ -92,9 +92,10 @@ namespace MelbeMex.Transport.CE.Core.M16
         public void Parse(byte[] payload)
         {
             ByteStreamReader reader = new ByteStreamReader(payload);
-            // The odometer indexes refer to this list, so it must be cleared before reparsing and
-            // both are set again during the parse.
+            // The odometer indexes refer to this list, so it must be cleared before reparsing; the
+            // odometer index is set again during the parse, the GPS one only if the field is there.
             _engineInfo.Clear();
+            _gpsOdometerIndexInEngineInfo = null;
 
             //this is protocol for version 1, which is older.
             if (_m16Major < 6 || (_m16Major == 6 && _m16Minor < 80))

@@ -517,35 +517,41 @@ namespace MelbeMex.Transport.CE.Core.MCC
         }
 		private void AcknowledgeMessage(int sequence)
 		{
-			if (_messageQueue.Count == 0)
-			{
-				_log.ErrorFormat("MCC received ack message for sequence number {0}, no messages in Queue", sequence);
-				return;
-			}
-
 			//if we have a retry count of more than 0, that belongs to the current packet
 			IMccPacket packet = null;
+			bool acknowledged = false;
+			// The head is checked and removed in one lock, so an ack and the retry timer never
+			// both take it.
 			lock (_messageQueueLock)
 			{
+				if (_messageQueue.Count == 0)
+				{
+					_log.ErrorFormat("MCC received ack message for sequence number {0}, no messages in Queue", sequence);
+					return;
+				}
 				packet = _messageQueue.Peek();
+				if (packet.SequenceNumber == sequence)
+				{
+					//remove the message, so we can send the next message
+					//this allows for multi-packet messages to work
+					_messageQueue.Dequeue();
+					acknowledged = true;
+				}
 			}
-			if (packet.SequenceNumber == sequence)
+			if (acknowledged)
 			{
 				_log.DebugFormat("Acknowledge received for message, seq {0}", sequence);
 				//this is the server send
 
-				//remove the message, so we can send the next message
-				//this allows for multi-packet messages to work
-				lock (_messageQueueLock)
-				{
-					_messageQueue.Dequeue();
-				}
 				if (OnAckReceived != null)
 				{
 					OnAckReceived(packet);
 				}
 				//and then send the next message
-				SendNextMessage();
+				lock (_messageQueueLock)
+				{
+					SendNextMessage();
+				}
 			}
 			else
 			{

@@ -140,7 +140,7 @@ namespace MelbeMex.Transport.CE.Core.Security
 		/// <param name="provider"></param>
 		public void AddProvider(IProvider provider)
 		{
-			ILoginProvider lp = (ILoginProvider)provider;
+			ILoginProvider lp = provider as ILoginProvider;
 			if(lp != null)
 			{
 				// If it is a login provider add it and add to event

@@ -620,8 +620,9 @@ namespace MelbeMex.Transport.CE.Core.Security
                 // Response
                 UISafeInvoker.Instance.BeginInvoke(new MethodCallInvoker(SafePacketReceived), new object[] { DateTime.Now, MCCPacketType.List_Predefined_Msgs });
             }
-            catch
+            catch (Exception ex)
             {
+                _log.Error("Error reading predefined messages", ex);
             }
         }
 
@@ -652,8 +653,9 @@ namespace MelbeMex.Transport.CE.Core.Security
                 UISafeInvoker.Instance.BeginInvoke(new MethodCallInvoker(SafePacketReceived), new object[] { DateTime.Now, MCCPacketType.List_PreTrip });
 
             }
-            catch
+            catch (Exception ex)
             {
+                _log.Error("Error reading pre-trip questions", ex);
             }
         }
 
@@ -806,7 +808,7 @@ namespace MelbeMex.Transport.CE.Core.Security
 
             if (HasGps)
             {
-                if (GpsPosition.UTCDateTime.ToString("dd/MM/yyyy hh:mm") != "01/01/0001 12:00")
+                if (GpsPosition.UTCDateTime.ToString("dd/MM/yyyy hh:mm", System.Globalization.CultureInfo.InvariantCulture) != "01/01/0001 12:00")
                 {
                     //Lat and Long * 600 000 to fit inits
                     int latlon = ConvLatLon(GpsPosition.Latitude.DegreesDecimalMinutes);

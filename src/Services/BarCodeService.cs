@@ -44,6 +44,11 @@ namespace MelbeMex.Transport.CE.Core.Services
             // After Dispose, AddProvider and GetEnumerator throw because the collection is gone.
             _providers = null;
 
+            if (_timer != null)
+            {
+                _timer.Dispose();
+            }
+
             if (_barCodeStream != null)
             {
                 _barCodeStream.Dispose();
@@ -150,10 +155,9 @@ namespace MelbeMex.Transport.CE.Core.Services
                         // filter it out.
                         if ((dataByte == '\n') || (dataByte == '\r'))
                         {
-                            // Needs Run to have set _gps first; a bar code completed before that
-                            // throws, is logged below, and the partial buffer is kept for the next
-                            // line.
-                            BarCode barCode = new BarCode(_buffer.ToArray(), _gps.Processed.Position);
+                            // Tagged with an empty position before Run has set _gps, or without
+                            // a GPS service.
+                            BarCode barCode = new BarCode(_buffer.ToArray(), _gps != null ? _gps.Processed.Position : new GPRMCPosition());
 
                             // A fresh buffer per line, so the array handed to BarCode is never
                             // written again.

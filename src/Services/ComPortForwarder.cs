@@ -52,11 +52,15 @@ namespace MelbeMex.Transport.CE.Core.Services
     #region IDisposable Members
 
     /// <summary>
-    /// Forwarder is disposed first so it stops using the streams before they close; the virtual
-    /// stream goes before the virtual port it sits on.
+    /// A pending setup retry is stopped first. The forwarder is disposed next so it stops using
+    /// the streams before they close; the virtual stream goes before the virtual port it sits on.
     /// </summary>
     public void Dispose()
     {
+      if (_timer != null)
+      {
+        _timer.Dispose();
+      }
       if (_streamForwarder != null)
       {
         _streamForwarder.Dispose();

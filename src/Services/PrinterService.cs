@@ -96,10 +96,14 @@ namespace MelbeMex.Transport.CE.Core.Services
     #region IDisposable Members
 
     /// <summary>
-    /// Providers are disposed before the printer stream.
+    /// A pending retry is stopped, and providers are disposed before the printer stream.
     /// </summary>
     public void Dispose()
     {
+      if (_timer != null)
+      {
+        _timer.Dispose();
+      }
       if (_providers != null)
       {
         foreach (IProvider provider in _providers)

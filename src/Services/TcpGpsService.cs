@@ -33,6 +33,7 @@ namespace MelbeMex.Transport.CE.Core.Services
         TcpSerialIOFactory _factory = null;
         System.Threading.Timer _timer = null;
         bool _stopThread = false;
+        Thread _dataCheckingThread = null;
         bool _modelStopped = true;
         DateTime _lastReceivedTime;
         object _syncTime = null;
@@ -98,6 +99,10 @@ namespace MelbeMex.Transport.CE.Core.Services
         public void Dispose()
         {
             _stopThread = true;
+            // No TCP error, data timeout or pending retry rebuilds the connection after this.
+            _modelStopped = true;
+            if (_timer != null)
+                _timer.Dispose();
             if (_providers != null)
             {
                 foreach (IProvider service in _providers)
@@ -208,9 +213,10 @@ namespace MelbeMex.Transport.CE.Core.Services
                 // sentence arrives.
                 _lastReceivedTime = DateTime.Now;
                 // Each model gets its own watchdog thread; ClearGpsModel sets _stopThread to end
-                // the previous one.
+                // the previous one, and one that sleeps through that ends as it is no longer current.
                 Thread dataCheckingThread = new Thread(new ThreadStart(this.DataReceivedThread));
                 dataCheckingThread.Name = "Check GPS Data being received";
+                _dataCheckingThread = dataCheckingThread;
                 dataCheckingThread.Start();
             }
             catch (Exception ex)
@@ -238,6 +244,8 @@ namespace MelbeMex.Transport.CE.Core.Services
         private void TcpError(TcpSerialIO sender, Exception ex)
         {
             _log.Error("Error on GPS TCP port, will recreate TCP Connection and GPS Model", ex);
+            // The same lock as the watchdog's rebuild, so only one of them rebuilds.
+            lock (_syncTime)
             if (_modelStopped == false)
             {
                 _modelStopped = true;
@@ -289,7 +297,7 @@ namespace MelbeMex.Transport.CE.Core.Services
         {
             int sleepCount = 0;
             bool resetGpsModel = false;
-            while (_stopThread == false)
+            while (_stopThread == false && _dataCheckingThread == Thread.CurrentThread)
             {
                 //check every 30 seconds
                 if (sleepCount >= 30 * 10)
@@ -318,8 +326,9 @@ namespace MelbeMex.Transport.CE.Core.Services
                 sleepCount++;
             }
 
-            // Only rebuild if no TCP error has already done so; setting _modelStopped first keeps
-            // TcpError from starting a second rebuild.
+            // Only rebuild if no TCP error has already done so; setting _modelStopped first, under
+            // the lock TcpError takes, keeps TcpError from starting a second rebuild.
+            lock (_syncTime)
             if (resetGpsModel == true && _modelStopped == false)
             {
                 _modelStopped = true;

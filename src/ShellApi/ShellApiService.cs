@@ -87,6 +87,15 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 				_udpMonitor.Dispose();
 				_udpMonitor = null;
 			}
+			if (_phoneModel != null)
+			{
+				_phoneModel.OnSmsReadChanged -= new IPhoneModelEvent(PhoneModel_OnSmsChanged);
+				_phoneModel.OnSmsUpdated -= new IPhoneModelEvent(PhoneModel_OnSmsChanged);
+			}
+			if (_m16Model != null)
+			{
+				_m16Model.OnJobStateChanged -= new JobStateChanged(M16Model_OnJobStateChanged);
+			}
 		}
 
 		#endregion
@@ -165,6 +174,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
             byte[] data = packet.GetBytes();
             _log.DebugFormat("SendMDT {0} stat {1}", packet.State, packet.Value);
 
+            lock (mdtStateEndPoints)
             foreach (IPEndPoint mdtEndPoint in mdtStateEndPoints)
             {
                 _updClient.Send(data, data.Length, mdtEndPoint);
@@ -365,6 +375,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
                 catch (Exception ex)
                 {
                     _log.Error("Error reading SendState command. " + ex.Message, ex);
+                    SendErrorMessage(ex.Message, currentState.Type, iPEndPoint);
                 }
             }
         }
@@ -398,6 +409,13 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 
 		private void RequestDriverInfo(int segmentType, IPEndPoint endPoint)
 		{
+			// The driver's PIN goes only to apps on this unit, as the port listens on every interface.
+			if (!IPAddress.IsLoopback(endPoint.Address))
+			{
+				SendErrorMessage("Driver info is given to local apps only", segmentType, endPoint);
+				return;
+			}
+
 			LoginService login = ServicesList.Instance["LoginService"] as LoginService;
 			if (login == null)
 			{
@@ -489,6 +507,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 				if (smsEndPoints.Count > 0)
 				{
 					byte[] data = packet.GetBytes();
+					lock (smsEndPoints)
 					foreach (IPEndPoint smsEndPoint in smsEndPoints)
 					{
 						try
@@ -513,6 +532,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 			_log.DebugFormat("RegisterSmsStateEvent Action: {0} EndPoint: {1}", packetRequest.Action, EndPoint.ToString());
 			if (packetRequest.Action == RegisterSMSEventAction.Register)
 			{
+				lock (smsEndPoints)
 				if (EndPoint != null)
 				{
 					bool smsEndPointFound = false;
@@ -560,6 +580,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 			}
 			else
 			{
+				lock (smsEndPoints)
 				if (smsEndPoints.Contains(EndPoint))
 				{
 					smsEndPoints.Remove(EndPoint);
@@ -677,6 +698,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
         {
             try
             {
+                lock (mdtStateEndPoints)
                 if (endPoint != null)
                 {
                     bool mdtEndPointFound = false;
