@@ -519,7 +519,6 @@ namespace MelbeMex.Transport.CE.Core.MCC
 		{
 			//if we have a retry count of more than 0, that belongs to the current packet
 			IMccPacket packet = null;
-			bool acknowledged = false;
 			// The head is checked and removed in one lock, so an ack and the retry timer never
 			// both take it.
 			lock (_messageQueueLock)
@@ -535,10 +534,9 @@ namespace MelbeMex.Transport.CE.Core.MCC
 					//remove the message, so we can send the next message
 					//this allows for multi-packet messages to work
 					_messageQueue.Dequeue();
-					acknowledged = true;
 				}
 			}
-			if (acknowledged)
+			if (packet.SequenceNumber == sequence)
 			{
 				_log.DebugFormat("Acknowledge received for message, seq {0}", sequence);
 				//this is the server send
