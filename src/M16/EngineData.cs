@@ -381,7 +381,7 @@ namespace MelbeMex.Transport.CE.Core.M16
             {
                 try
                 {
-                    iData = (int)reader.Read4ByteInteger();
+                    iData = reader.Read4ByteInteger();
                     // Converts raw units through /3600 and then *1.852. For example 7200 gives 2 *
                     // 1.852 = 3.704, shown as 3.
                     _gpsOdometer = ((decimal)iData / 3600) * 1.852m;
