@@ -131,8 +131,8 @@ namespace MelbeMex.Transport.CE.Core.M16
                 double mph = _vehicleSpeed * 0.621371;
                 this._engineInfo[_odometerIndexInEngineInfo + 1].Value = ((int)mph).ToString();
 
-                int milesAgo = (int)(_lastOdometer * 0.621371);
-                this._engineInfo[_odometerIndexInEngineInfo + 2].Value = milesAgo.ToString();
+                int lastOdometerMiles = (int)(_lastOdometer * 0.621371);
+                this._engineInfo[_odometerIndexInEngineInfo + 2].Value = lastOdometerMiles.ToString();
 
                 if (_gpsOdometerIndexInEngineInfo != null)
                     this._engineInfo[(int)_gpsOdometerIndexInEngineInfo].Value = ((int)(_gpsOdometer * 0.621371m)).ToString();
