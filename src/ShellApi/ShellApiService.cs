@@ -68,7 +68,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 
 		#region IService Members
 		private string _name;
-		private UdpClient _updClient;
+		private UdpClient _udpClient;
 		private UdpMonitor _udpMonitor;
 		private SegmentLayerPacketParser _parser;
 		private IPhoneModel _phoneModel;
@@ -126,10 +126,10 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 			_parser = new SegmentLayerPacketParser();
 
 			// create our udp listener
-			_updClient = new UdpClient(port);
+			_udpClient = new UdpClient(port);
 
 			// get a udp monitor set up 
-			_udpMonitor = new UdpMonitor(_updClient);
+			_udpMonitor = new UdpMonitor(_udpClient);
 			_udpMonitor.Error += new ErrorDelegate(UdpMonitorError);
 			_udpMonitor.Received += new ReceiveDelegate(UdpMonitorReceived);
 			// start listening
@@ -177,7 +177,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
             lock (mdtStateEndPoints)
             foreach (IPEndPoint mdtEndPoint in mdtStateEndPoints)
             {
-                _updClient.Send(data, data.Length, mdtEndPoint);
+                _udpClient.Send(data, data.Length, mdtEndPoint);
                 _log.DebugFormat("Send {0} stat {1} to {2}:{3}", packet.State, packet.Value, mdtEndPoint.Address, mdtEndPoint.Port);
             }
         }
@@ -387,7 +387,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 			packet.Command = command;
 			packet.Message = error;
 			byte[] data = packet.GetBytes();
-			_updClient.Send(data, data.Length, endPoint);
+			_udpClient.Send(data, data.Length, endPoint);
 		}
 
 		/// <summary>
@@ -404,7 +404,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 			IStatusModel status = GetModel("Status") as IStatusModel;
 			segment.SerialNumber = status.SerialNumber;
 			byte[] data = segment.GetBytes();
-			_updClient.Send(data, data.Length, endPoint);
+			_udpClient.Send(data, data.Length, endPoint);
 		}
 
 		private void RequestDriverInfo(int segmentType, IPEndPoint endPoint)
@@ -459,7 +459,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 			_log.Debug("Get Bytes");
 			byte[] data = segment.GetBytes();
 			_log.Debug("Packet to send: " + StringHelper.GetBufferHexString(data, true, false));
-			_updClient.Send(data, data.Length, endPoint);
+			_udpClient.Send(data, data.Length, endPoint);
 			_log.Debug("Packet sent");
 		}
 
@@ -512,7 +512,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 					{
 						try
 						{
-							_updClient.Send(data, data.Length, smsEndPoint);																
+							_udpClient.Send(data, data.Length, smsEndPoint);																
 						}
 						catch (Exception ex1)
 						{
@@ -568,7 +568,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
                             byte[] data = packet.GetBytes();
                             try
                             {
-                                _updClient.Send(data, data.Length, EndPoint);
+                                _udpClient.Send(data, data.Length, EndPoint);
                             }
                             catch (Exception ex1)
                             {
@@ -691,7 +691,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 					return;
 			}
 			byte[] data = reply.GetBytes();
-            _updClient.Send(data, data.Length, endPoint);
+            _udpClient.Send(data, data.Length, endPoint);
         }
 
         private void RegisterMDTStateEvent(IPEndPoint endPoint)
