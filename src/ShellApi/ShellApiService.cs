@@ -779,14 +779,14 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 		/// <summary>
 		/// All these safe methods need to be called via an invoker
 		/// </summary>
-		/// <param name="obj"></param>
-		private void SafeStartPhoneCall(object[] obj)
+		/// <param name="arguments"></param>
+		private void SafeStartPhoneCall(object[] arguments)
 		{
 			// bring this app to the foreground
 			Win32.ActivateApplication("MelbeMex Shell");
 			if (OnStartPhoneCall != null)
 			{
-				StartPhoneCallPacket packet = (StartPhoneCallPacket)obj[0];
+				StartPhoneCallPacket packet = (StartPhoneCallPacket)arguments[0];
 				OnStartPhoneCall(packet.PhoneNumber);
 			}
 		}
@@ -794,14 +794,14 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 		/// <summary>
 		/// All these safe methods need to be called via an invoker
 		/// </summary>
-		/// <param name="obj"></param>
-		private void SafeStartNavigation(object[] obj)
+		/// <param name="arguments"></param>
+		private void SafeStartNavigation(object[] arguments)
 		{
 			// bring this app to the foreground
 			Win32.ActivateApplication("MelbeMex Shell");
 			if (OnStartNavigation != null)
 			{
-				StartNavigationPacket packet = (StartNavigationPacket)obj[0];
+				StartNavigationPacket packet = (StartNavigationPacket)arguments[0];
 				OnStartNavigation(packet.Name, packet.Latitude, packet.Longitude);
 			}
 		}
@@ -809,12 +809,12 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 		/// <summary>
 		/// All these safe methods need to be called via an invoker
 		/// </summary>
-		/// <param name="obj"></param>
-		private void SafeSendMessage(object[] obj)
+		/// <param name="arguments"></param>
+		private void SafeSendMessage(object[] arguments)
 		{
 			if (OnSendMessage != null)
 			{
-				SendMessagePacket packet = (SendMessagePacket)obj[0];
+				SendMessagePacket packet = (SendMessagePacket)arguments[0];
 				OnSendMessage(packet.Message);
 			}
 		}
