@@ -1420,12 +1420,12 @@ namespace MelbeMex.Transport.CE.Core.Security
 		/// </summary>
 		public void UpdateFleetAndVehicle(int fleetId, int vehicleId, int mobileId, bool mobileIdFirstInitialised)
 		{
-			bool ch = false;
+			bool changed = false;
 			if (_fleetId != fleetId || _vehicleId != vehicleId || _mobileId != mobileId)
 			{
-				ch = true;
+				changed = true;
 			}
-			_log.DebugFormat("Changed = {0}, fireEvent = {1}, _mobileId = {2}, mobileId = {3}", ch, mobileIdFirstInitialised, _mobileId, mobileId);
+			_log.DebugFormat("Changed = {0}, fireEvent = {1}, _mobileId = {2}, mobileId = {3}", changed, mobileIdFirstInitialised, _mobileId, mobileId);
 			_fleetId = fleetId;
 			_vehicleId = vehicleId;
 			_mobileId = mobileId;
@@ -1434,7 +1434,7 @@ namespace MelbeMex.Transport.CE.Core.Security
 			// cached login, send a stored logout, and restart the timers: keep-alive after 2
 			// seconds and the asset packet after 30 seconds. Setting the same ids again does none
 			// of this.
-			if (ch)
+			if (changed)
 			{
 				ClearCachedLogin();
 				if (_logoutOnReboot)
