@@ -681,7 +681,7 @@ namespace MelbeMex.Transport.CE.Core.Security
 
 			// Only drive C: is reported. If it is not found, both sizes are sent as 0.
 			DriveInfo[] info = DriveInfo.GetDrives();
-			int totalSize = 0, freeBytes = 0;
+			int totalSize = 0, freeSize = 0;
 			foreach (DriveInfo driveInfo in info)
 			{
 				if (driveInfo.Name.Equals("C:\\"))
@@ -689,12 +689,12 @@ namespace MelbeMex.Transport.CE.Core.Security
 					// Sizes are sent as whole megabytes, with the remainder dropped. For example,
 					// 2147483648 bytes becomes 2048, and 1572863 bytes becomes 1.
 					totalSize = (int)(driveInfo.TotalSize / (1024 * 1024));
-					freeBytes = (int)(driveInfo.AvailableFreeSpace / (1024 * 1024));
+					freeSize = (int)(driveInfo.AvailableFreeSpace / (1024 * 1024));
 				}
 			}
 
 			writer.Write4ByteInteger(totalSize);
-			writer.Write4ByteInteger(freeBytes);
+			writer.Write4ByteInteger(freeSize);
 			writer.Write2ByteInteger(0);
 			// Battery is sent in tenths. For example, 12.6 becomes 126. Any fraction beyond the
 			// first decimal is truncated.
