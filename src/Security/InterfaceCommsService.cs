@@ -263,13 +263,13 @@ namespace MelbeMex.Transport.CE.Core.Security
             int currentMobileId = GetMobileId(_fleetId, _vehicleId);
             _log.DebugFormat("FleetId {0}, VehicleId {1}, _mobileId {2}, _lastMobileId {3}, current mobileId {4}", _fleetId, _vehicleId, _mobileId, _lastMobileIdToUseUntilInitialised, currentMobileId);
 
-            foreach (IMccInterface mDTMCCInterface in _providers)
+            foreach (IMccInterface mccInterface in _providers)
             {
-                mDTMCCInterface.SetResponseTimer(_timer);
-                mDTMCCInterface.OnSendMessageToMcc += new SendMessageToMcc(InterfaceOnSendMessageToMcc);
-                mDTMCCInterface.OnPacketReceived += new MccPacketDelegate(InterfaceOnPacketReceived);
+                mccInterface.SetResponseTimer(_timer);
+                mccInterface.OnSendMessageToMcc += new SendMessageToMcc(InterfaceOnSendMessageToMcc);
+                mccInterface.OnPacketReceived += new MccPacketDelegate(InterfaceOnPacketReceived);
 
-                mDTMCCInterface.UpdateFleetAndVehicle(_fleetId, _vehicleId, currentMobileId, false);
+                mccInterface.UpdateFleetAndVehicle(_fleetId, _vehicleId, currentMobileId, false);
             }
 
             DataHandler.OnPredefinedFunction += new MccPredefinedFunctionDelegate(OnPredefinedFunction);
@@ -375,16 +375,16 @@ namespace MelbeMex.Transport.CE.Core.Security
         {
             bool found = false;
             bool isKeepAlive = false;
-            foreach (IMccInterface mDTMCCInterface in _providers)
+            foreach (IMccInterface mccInterface in _providers)
             {
                 // Channel -1 marks old-protocol packets, and these go to every provider that
                 // accepts them on the default channel.
-                if (mDTMCCInterface.Channel == packet.Channel
-                    || (packet.Channel == -1 && mDTMCCInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
+                if (mccInterface.Channel == packet.Channel
+                    || (packet.Channel == -1 && mccInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
                 {
-                    if (mDTMCCInterface.PayloadRetryFail(packet))
+                    if (mccInterface.PayloadRetryFail(packet))
                         found = true;
-                    else if (mDTMCCInterface.IsKeepAlive(packet))
+                    else if (mccInterface.IsKeepAlive(packet))
                         isKeepAlive = true;
                 }
             }
@@ -404,12 +404,12 @@ namespace MelbeMex.Transport.CE.Core.Security
         private void MccGprs_OnAckReceived(IMccPacket packet)
         {
             bool found = false;
-            foreach (IMccInterface mDTMCCInterface in _providers)
+            foreach (IMccInterface mccInterface in _providers)
             {
-                if (mDTMCCInterface.Channel == packet.Channel
-                    || (packet.Channel == -1 && mDTMCCInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
+                if (mccInterface.Channel == packet.Channel
+                    || (packet.Channel == -1 && mccInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
                 {
-                    if (mDTMCCInterface.AcknowledgeReceived(packet))
+                    if (mccInterface.AcknowledgeReceived(packet))
                         found = true;
                 }
             }
@@ -429,11 +429,11 @@ namespace MelbeMex.Transport.CE.Core.Security
             if (_m16.IsOnWatchList == WatchListStatus.Yes)
                 return;
 
-            foreach (IMccInterface mDTMCCInterface in _providers)
-                if (mDTMCCInterface.Channel == channel
-                    || (channel == -1 && mDTMCCInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
+            foreach (IMccInterface mccInterface in _providers)
+                if (mccInterface.Channel == channel
+                    || (channel == -1 && mccInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
                 {
-                    mDTMCCInterface.ParseDataPacket(data);
+                    mccInterface.ParseDataPacket(data);
                 }
         }
 
@@ -463,8 +463,8 @@ namespace MelbeMex.Transport.CE.Core.Security
 
             _mccGprs.SetMobileId(_mobileId);
 
-            foreach (IMccInterface mDTMCCInterface in _providers)
-                mDTMCCInterface.UpdateFleetAndVehicle(fleetId, vehicleId, _mobileId, firstInitialised);
+            foreach (IMccInterface mccInterface in _providers)
+                mccInterface.UpdateFleetAndVehicle(fleetId, vehicleId, _mobileId, firstInitialised);
 
             // Queued packets are flushed only on the first initialisation, and only if they were
             // built for this same mobile id or if no ids were loaded from disk. Otherwise the else
@@ -512,10 +512,10 @@ namespace MelbeMex.Transport.CE.Core.Security
 
         private void UpdateInterfaceChannels(Dictionary<InterfaceType, int> channels)
         {
-            foreach (IMccInterface mDTMCCInterface in _providers)
+            foreach (IMccInterface mccInterface in _providers)
             {
-                if (channels.ContainsKey(mDTMCCInterface.InterfaceType))
-                    mDTMCCInterface.Channel = channels[mDTMCCInterface.InterfaceType];
+                if (channels.ContainsKey(mccInterface.InterfaceType))
+                    mccInterface.Channel = channels[mccInterface.InterfaceType];
             }
 
             if (InitDataChanged != null)
@@ -589,11 +589,11 @@ namespace MelbeMex.Transport.CE.Core.Security
                 {
                     length = data.Length;
 
-                    foreach (IMccInterface mDTMCCInterface in _providers)
-                        if (mDTMCCInterface.Channel == iridiMccPacket.Channel
-                            || (iridiMccPacket.Channel == -1 && mDTMCCInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
+                    foreach (IMccInterface mccInterface in _providers)
+                        if (mccInterface.Channel == iridiMccPacket.Channel
+                            || (iridiMccPacket.Channel == -1 && mccInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
                         {
-                            mDTMCCInterface.ParseDataPacket(data);
+                            mccInterface.ParseDataPacket(data);
                         }
                 }
 
@@ -1131,10 +1131,10 @@ namespace MelbeMex.Transport.CE.Core.Security
 
                     bool supportschannel = false;
 
-                    foreach (IMccInterface mDTMCCInterface in _providers)
+                    foreach (IMccInterface mccInterface in _providers)
                     {
-                        if (mDTMCCInterface.Channel == packet.Channel
-                            || (packet.Channel == -1 && mDTMCCInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
+                        if (mccInterface.Channel == packet.Channel
+                            || (packet.Channel == -1 && mccInterface.ReceiveOldProtocolPacketsOnDefaultChannel))
                         {
                             supportschannel = true;
                         }
