@@ -1053,7 +1053,7 @@ namespace MelbeMex.Transport.CE.Core.Security
         {
             try
             {
-                using (WriteDatFile data = new WriteDatFile("MobileIds.dat", 1))
+                using (WriteDatFile data = new WriteDatFile(VS_IDS_FILE, 1))
                 {
                     data.Write(_fleetId);
                     data.WriteSplitChar('|');
