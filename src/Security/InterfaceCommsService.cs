@@ -206,13 +206,13 @@ namespace MelbeMex.Transport.CE.Core.Security
             {
                 foreach (XmlNode node in configSection.CustomNode.ChildNodes)
                 {
-                    _packetTypesSatellite.Add((MCCPacketType)Enum.Parse(typeof(MCCPacketType), node.InnerText.ToString(), true));
+                    _packetTypesSatellite.Add((MCCPacketType)Enum.Parse(typeof(MCCPacketType), node.InnerText, true));
                     if (!_satelliteModemUsed)
                         _satelliteModemUsed = true;
                 }
             }
             // Maximum size in bytes of one modem packet. It defaults to 330 when not configured.
-            _packetSatelliteMaxSize = Convert.ToInt32(configSection["MccSatelliteMaxTxdPacketSize", 330]);
+            _packetSatelliteMaxSize = configSection["MccSatelliteMaxTxdPacketSize", 330];
 
 
             _preconfiguredMccData = configSection.GetConfigSection("MCC_InitData");
