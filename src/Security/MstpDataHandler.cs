@@ -698,8 +698,8 @@ namespace MelbeMex.Transport.CE.Core.Security
         private void ParseDownloadData(ByteStreamReader reader, string name)
         {
             char sub_type = (char)reader.ReadByte();
-            IDownloadUpdateService db = ServicesList.Instance["DownloadUpdates"] as IDownloadUpdateService;
-            IDownloadUpdateProvider provider = db[name];
+            IDownloadUpdateService downloadService = ServicesList.Instance["DownloadUpdates"] as IDownloadUpdateService;
+            IDownloadUpdateProvider provider = downloadService[name];
             _log.InfoFormat("Received Download data {0} for {1} from MCC", sub_type, name);
             UInt32 file_length = 0;
             switch (sub_type)
