@@ -953,9 +953,9 @@ namespace MelbeMex.Transport.CE.Core.Security
             return Convert.ToInt32(dLatLon * 600000.00);
         }
 
-        private void SendMessageToMcc(byte[] data, MCCPacketType mCCPacketType)
+        private void SendMessageToMcc(byte[] data, MCCPacketType packetType)
         {
-            SendMessageToMcc(data, mCCPacketType, true);
+            SendMessageToMcc(data, packetType, true);
         }
 
         #endregion
