@@ -799,12 +799,12 @@ namespace MelbeMex.Transport.CE.Core.Security
             BuildGpsPacket(writer);
             if (UserName != null)
                 writer.WriteASCIIString(UserName, UserName.Length);
-            writer.WriteByte((byte)0x0A);
+            writer.WriteByte(0x0A);
         }
 
         private void BuildGpsPacket(ByteStreamWriter writer)
         {
-            writer.WriteByte((byte)18);
+            writer.WriteByte(18);
 
             if (HasGps)
             {
