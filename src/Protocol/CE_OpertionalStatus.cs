@@ -67,7 +67,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         #endregion
 
         public CE_OpertionalStatus()
-            : base((byte)97)
+            : base((byte)CEPrivateMessageType.CE_OPERATING_STATUS)
         {
         }
         public override void ToStream(Stream stream)

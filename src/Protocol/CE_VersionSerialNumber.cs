@@ -84,7 +84,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         #endregion
 
         public CE_VersionSerialNumber()
-            : base((byte)96)
+            : base((byte)CEPrivateMessageType.CE_VERSION_SERIAL_NUMBERS)
         {
             // An empty serial number keeps IsSame from calling Equals on null for a newly built
             // instance.
@@ -95,7 +95,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         /// 96, not copied.
         /// </summary>
         public CE_VersionSerialNumber(CE_VersionSerialNumber copy)
-            : base((byte)96)
+            : base((byte)CEPrivateMessageType.CE_VERSION_SERIAL_NUMBERS)
         {
             _compileDefines = copy._compileDefines;
             _cpldVersionMajor = copy._cpldVersionMajor;

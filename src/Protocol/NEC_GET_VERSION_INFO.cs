@@ -7,7 +7,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
 	/// </summary>
 	public class NEC_GET_VERSION_INFO : PrivatePacket
 	{
-		public NEC_GET_VERSION_INFO() : base((byte)13)
+		public NEC_GET_VERSION_INFO() : base((byte)NECPrivateMessageType.NEC_GET_VERSION_INFO)
 		{
 		}
 	}

@@ -8,7 +8,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
     /// </summary>
     public class NEC_GetGPRSComsCounter : PrivatePacket
     {
-        public NEC_GetGPRSComsCounter() : base((byte)7)
+        public NEC_GetGPRSComsCounter() : base((byte)NECPrivateMessageType.NEC_GET_GPRS_COMS_COUNTER)
 		{
 		}
     }

@@ -17,7 +17,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         private string _comment;
 
         public NEC_IAP_SDC()
-            : base((byte)17)
+            : base((byte)NECPrivateMessageType.NEC_IAP_SDC)
         {
         }
 
@@ -25,7 +25,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
                            string specVersion,
                            byte commentCode,
                            string comment)
-            : base((byte)17)
+            : base((byte)NECPrivateMessageType.NEC_IAP_SDC)
         {
             _UTCDateTime = utcDateTime;
             _IAPSpecVersion = specVersion;

@@ -20,7 +20,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
 
 
         public NEC_IAP_SDM()
-            : base((byte)16)
+            : base((byte)NECPrivateMessageType.NEC_IAP_SDM)
         {
         }
 
@@ -30,7 +30,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
                            byte noOfAxles,
                            IAPMassStatus massStatus,
                            float? tcm)
-            : base((byte)16)
+            : base((byte)NECPrivateMessageType.NEC_IAP_SDM)
         {
             _UTCDateTime = utcDateTime;
             _IAPSpecVersion = specVersion;

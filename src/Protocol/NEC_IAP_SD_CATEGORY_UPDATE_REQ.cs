@@ -10,12 +10,12 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         private string _IAPSpecVersion;
 
         public NEC_IAP_SD_CATEGORY_UPDATE_REQ()
-            : base((byte)20)
+            : base((byte)NECPrivateMessageType.NEC_IAP_SD_CATEGORY_UPDATE_REQ)
         {
         }
 
         public NEC_IAP_SD_CATEGORY_UPDATE_REQ(string specVersion)
-            : base((byte)20)
+            : base((byte)NECPrivateMessageType.NEC_IAP_SD_CATEGORY_UPDATE_REQ)
         {
             _IAPSpecVersion = specVersion;
         }
