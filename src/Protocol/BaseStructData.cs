@@ -21,7 +21,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         /// </summary>
         private byte _checkSum;
         private int _SOHPos;
-        private short _lengthOfFile;
+        private short _packetLength;
 
         #endregion //#region Private Members
 
@@ -279,7 +279,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
             byte soh = data[byteIndex++];
             if (soh == SOH)
             {
-                _lengthOfFile = (short)(data[byteIndex++] | (data[byteIndex++] << 8));
+                _packetLength = (short)(data[byteIndex++] | (data[byteIndex++] << 8));
                 return;
             }
 
@@ -294,25 +294,25 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         protected void ReadTrailer(byte[] data, ref int byteIndex)
         {
             byte checksum = 0;
-            int _EOTPos;
+            int pos;
 
             // The length counts from SOH through EOT, so the checksum covers all bytes before the
             // last two.
             if (data[_SOHPos] == SOH)
             {
                 // Guards the summing loop against a length that runs past the buffer.
-                if (_lengthOfFile < 2 || _SOHPos + _lengthOfFile > data.Length)
+                if (_packetLength < 2 || _SOHPos + _packetLength > data.Length)
                 {
                     throw new InvalidPacketException("Length invalid in custom NEC Struct");
                 }
 
-                for (_EOTPos = _SOHPos; _EOTPos < (_SOHPos + _lengthOfFile - 2); _EOTPos++) // -2 for checksum + EOT
+                for (pos = _SOHPos; pos < (_SOHPos + _packetLength - 2); pos++) // -2 for checksum + EOT
                 {
-                    checksum += data[_EOTPos];
+                    checksum += data[pos];
                 }
 
                 // Jumps to the checksum byte regardless of how far the body parsers advanced.
-                byteIndex = (_SOHPos + _lengthOfFile - 2);
+                byteIndex = (_SOHPos + _packetLength - 2);
             }
 
             if (checksum != data[byteIndex++])
