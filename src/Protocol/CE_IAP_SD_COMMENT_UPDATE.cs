@@ -119,17 +119,17 @@ namespace MelbeMex.Transport.CE.Core.Protocol
 
 		public override string ToString()
 		{
-		    string cellcarriers = "";
+		    string commentCodeItems = "";
             if (_commentCodeItemList != null)
             {
-                foreach (var carriers in _commentCodeItemList)
+                foreach (var item in _commentCodeItemList)
                 {
                     // Items are joined with an apostrophe, which also follows the last item.
-                    cellcarriers += carriers.ToString() + "'";
+                    commentCodeItems += item.ToString() + "'";
                 }
             }
             
-            return String.Format("IVUID: {0}, SpecVersion: {1}, CommentCodeItemList: {2}", _IVUID,_specVersion,cellcarriers);
+            return String.Format("IVUID: {0}, SpecVersion: {1}, CommentCodeItemList: {2}", _IVUID,_specVersion,commentCodeItems);
 		}
 
 	    private string _IVUID;
