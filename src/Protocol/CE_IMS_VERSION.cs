@@ -31,8 +31,8 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         {
             base.Parse(data, ref byteIndex);
 
-            _major = (byte)data[byteIndex++];
-            _minor = (byte)data[byteIndex++];
+            _major = data[byteIndex++];
+            _minor = data[byteIndex++];
         }
 
         public override void ToStream(Stream stream)

@@ -45,7 +45,7 @@ namespace MelbeMex.Transport.CE.Core.Protocol
         {
             base.Parse(data, ref byteIndex);
 
-            byte val = (byte)data[byteIndex++];
+            byte val = data[byteIndex++];
             try
             {
                 // Any nonzero byte means enabled; on failure the previous value is kept.
