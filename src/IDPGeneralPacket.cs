@@ -57,13 +57,13 @@ namespace MelbeMex.Transport.CE.Core
         public const byte IDP_TYPE_SAT_DATA_PACKET_MO = (byte)'K'; //satelite
         public const byte IDP_TYPE_SAT_DATA_PACKET_MT = (byte)'J'; //satelite
 
-        public const byte IDP_PACKETTYPE_DOWNLOAD_PROGRAM = (byte) 0x88;
-		public const byte IDP_PACKETTYPE_DOWNLOAD_VERIFY = (byte) 0x87;
-		public const byte IDP_PACKETTYPE_DOWNLOAD_ACK  = (byte) 0x8A;
-		public const byte IDP_PACKETTYPE_DOWNLOAD_NACK  = (byte) 0x8B;
+        public const byte IDP_PACKETTYPE_DOWNLOAD_PROGRAM = 0x88;
+		public const byte IDP_PACKETTYPE_DOWNLOAD_VERIFY = 0x87;
+		public const byte IDP_PACKETTYPE_DOWNLOAD_ACK  = 0x8A;
+		public const byte IDP_PACKETTYPE_DOWNLOAD_NACK  = 0x8B;
 
-		public const byte IDP_PACKETTYPE_MCC_LOGIN = (byte) 0x6C;
-		public const byte IDP_PACKETTYPE_MCC_LOGIN_FROM_M16 = (byte) 0x6E;
+		public const byte IDP_PACKETTYPE_MCC_LOGIN = 0x6C;
+		public const byte IDP_PACKETTYPE_MCC_LOGIN_FROM_M16 = 0x6E;
 
 		public const byte IDP_TYPE_POWER_OFF = 0x70;
 		public const byte IDP_TYPE_FIRMWARE_UPDATE = 0x5A;
