@@ -76,8 +76,7 @@ namespace MelbeMex.Transport.CE.Core
             // Month and day are stored zero-based, so one is added back here; a stored year field
             // of 24 gives 2024. Out-of-range fields, such as a month field above 11, make the
             // DateTime constructor throw.
-            DateTime dateTime = new DateTime(year + 2000, month + 1, day + 1, hour, minute, 0);
-            return dateTime;
+            return new DateTime(year + 2000, month + 1, day + 1, hour, minute, 0);
         }
 
         public static DateTime Decompress(Stream stream, ref int custom)
@@ -157,7 +156,7 @@ namespace MelbeMex.Transport.CE.Core
         {
             // Packs the Kind into the top two bits above the 62-bit tick count. Ticks never exceed
             // 62 bits, so the two do not overlap.
-            long msDate = (Int64)date.Ticks | ((Int64)date.Kind << 62);
+            long msDate = date.Ticks | ((Int64)date.Kind << 62);
             byte[] buffer = BitConverter.GetBytes(msDate);
             stream.Write(buffer, 0, 8);
         }
