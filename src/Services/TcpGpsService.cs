@@ -222,10 +222,10 @@ namespace MelbeMex.Transport.CE.Core.Services
             catch (Exception ex)
             {
                 // Any failure leaves no half-built model or socket behind, and a one-shot timer
-                // (period -1) retries after 10 seconds.
+                // (infinite period) retries after 10 seconds.
                 _log.ErrorFormat("Error creating GPS Model, while try again in 10 seconds. {0}", ex.Message);
                 ClearGpsModel();
-                _timer = new System.Threading.Timer(RetryCreateGpsModel, null, 10000, -1);
+                _timer = new System.Threading.Timer(RetryCreateGpsModel, null, 10000, Timeout.Infinite);
             }
         }
 
