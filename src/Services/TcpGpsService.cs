@@ -105,10 +105,10 @@ namespace MelbeMex.Transport.CE.Core.Services
                 _timer.Dispose();
             if (_providers != null)
             {
-                foreach (IProvider service in _providers)
+                foreach (IProvider provider in _providers)
                 {
-                    if (service != null)
-                        service.Dispose();
+                    if (provider != null)
+                        provider.Dispose();
                 }
             }
             _providers = null;
