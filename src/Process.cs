@@ -256,8 +256,8 @@ namespace MelbeMex.Transport.CE.Core
 		}
 		public void Kill()
 		{
-			// The handle field holds the PID, not an OS handle; 1 is PROCESS_TERMINATE.
-			IntPtr _handle=OpenProcess(1,false, (int)handle);
+			// The handle field holds the PID, not an OS handle.
+			IntPtr _handle=OpenProcess(PROCESS_TERMINATE,false, (int)handle);
 			// OpenProcess gives NULL when the process is gone or can't be opened.
 			if(_handle!=IntPtr.Zero)
 			{
