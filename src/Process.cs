@@ -257,12 +257,12 @@ namespace MelbeMex.Transport.CE.Core
 		public void Kill()
 		{
 			// The handle field holds the PID, not an OS handle.
-			IntPtr _handle=OpenProcess(PROCESS_TERMINATE,false, (int)handle);
+			IntPtr processHandle=OpenProcess(PROCESS_TERMINATE,false, (int)handle);
 			// OpenProcess gives NULL when the process is gone or can't be opened.
-			if(_handle!=IntPtr.Zero)
+			if(processHandle!=IntPtr.Zero)
 			{
-				TerminateProcess(_handle,0);
-				CloseHandle(_handle);
+				TerminateProcess(processHandle,0);
+				CloseHandle(processHandle);
 			}
 		}
 
@@ -278,10 +278,10 @@ namespace MelbeMex.Transport.CE.Core
 		{
 			ArrayList _procs=new ArrayList();
 			// creates the snapshot
-			IntPtr _handle=CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS,0);
+			IntPtr snapshot=CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS,0);
 			// Failure is treated as any handle value of zero or less, which covers
 			// INVALID_HANDLE_VALUE (-1).
-			if((int)_handle>0)
+			if((int)snapshot>0)
 			{
 				try
 				{
@@ -289,7 +289,7 @@ namespace MelbeMex.Transport.CE.Core
                     // before Process32Next overwrites it.
                     byte[] aData = new PROCESSENTRY32().ToByteArray();
 					// fills the data with Process32First
-					int fRetval = Process32First(_handle, aData);
+					int fRetval = Process32First(snapshot, aData);
 					// The loop runs while the call returns 1 and stops on 0, which signals the end
 					// of the list or an error.
 					while (fRetval == 1)
@@ -303,16 +303,16 @@ namespace MelbeMex.Transport.CE.Core
                             (int)item.ThreadCount,
                             (int)item.BaseAddress);
 						_procs.Add(process);
-						fRetval = Process32Next(_handle, aData);
+						fRetval = Process32Next(snapshot, aData);
 					}
 				}
 				catch(Exception exc)
 				{
 					// Only the message is kept; the inner exception and stack trace are dropped.
-					CloseToolhelp32Snapshot(_handle);
+					CloseToolhelp32Snapshot(snapshot);
 					throw new Exception("Exception: "+exc.Message);
 				}
-				CloseToolhelp32Snapshot(_handle); // close the snapshot
+				CloseToolhelp32Snapshot(snapshot); // close the snapshot
 				return (Process[])_procs.ToArray(typeof(Process));
 			}
 			else
@@ -357,11 +357,11 @@ namespace MelbeMex.Transport.CE.Core
 
 		public static Process GetActiveProcess()
 		{
-			IntPtr _handle=GetForegroundWindow();
+			IntPtr windowHandle=GetForegroundWindow();
 			uint _pid=0;
 			// The PID of the foreground window's owner is then looked up in a fresh snapshot; the
 			// result is null if it isn't found.
-			GetWindowThreadProcessId(_handle, out _pid);
+			GetWindowThreadProcessId(windowHandle, out _pid);
 			Process[] list=Process.GetProcesses();
 			foreach(Process item in list)
 			{
