@@ -134,10 +134,7 @@ namespace MelbeMex.Transport.CE.Core
 
             private static string GetString(byte[] aData, int Offset, int Length)
             {
-                string aString =
-                    System.Text.Encoding.Unicode.GetString(aData, Offset, Length);
-
-                return aString;
+                return System.Text.Encoding.Unicode.GetString(aData, Offset, Length);
             }
 
             private static void SetString(byte[] aData,

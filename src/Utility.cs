@@ -130,17 +130,14 @@ namespace MelbeMex.Transport.CE.Core
             sysTime = new Timezone.SYSTEMTIME();
             Timezone.GetLocalTime(ref sysTime);
 
-            DateTime nowTime;
             // Milliseconds from the device clock are dropped, so two reads within the same second
             // compare equal.
-            nowTime = new DateTime(sysTime.wYear,
+            return new DateTime(sysTime.wYear,
                                  sysTime.wMonth,
                                  sysTime.wDay, 
                                  sysTime.wHour, 
                                  sysTime.wMinute, 
                                  sysTime.wSecond);
-
-            return nowTime;
         }
         ///<summary>
         ///Utility.SetSystemTime sets the system time of the CE device.
@@ -173,15 +170,12 @@ namespace MelbeMex.Transport.CE.Core
             sysTime = new Timezone.SYSTEMTIME();
             Timezone.GetSystemTime(ref sysTime);
 
-            DateTime nowTime;
-            nowTime = new DateTime(sysTime.wYear,
+            return new DateTime(sysTime.wYear,
                 sysTime.wMonth,
                 sysTime.wDay, 
                 sysTime.wHour, 
                 sysTime.wMinute, 
                 sysTime.wSecond);
-
-            return nowTime;
         }
         public static bool MakeDirectory(string path)
         {
@@ -298,23 +292,15 @@ namespace MelbeMex.Transport.CE.Core
         ///</summary>
         public static string AssemblyVersion()
         {
-            string version;
-
             // Reports the version of the assembly holding this code, not the caller's.
-            version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-
-            return version;
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
         ///<summary>
         ///Utility.AssemblyVersion returns the assembly version of the parameter
         ///</summary>
         public static string AssemblyVersion(Assembly callingAssembly)
         {
-            string version;
-
-            version = callingAssembly.GetName().Version.ToString();
-
-            return version;
+            return callingAssembly.GetName().Version.ToString();
         }
       
         ///<summary>
@@ -354,14 +340,13 @@ namespace MelbeMex.Transport.CE.Core
 			if((maxInt == 1 && (!allowZero || excludeInt == 0)) || (maxInt == 2 && !allowZero && excludeInt == 1))
 					return 0;            
 
-            // One generator for every call, so calls within the same second give different numbers.
-            Random randomIntGenerator = _randomIntGenerator;
             bool randomInside = true;    //- used for the loop
             int randomIndex = 0;
-            lock(randomIntGenerator)
+            // One generator for every call, so calls within the same second give different numbers.
+            lock(_randomIntGenerator)
             while(randomInside)         //- generation cycle
             {
-                randomIndex = randomIntGenerator.Next(maxInt); //- A new integer
+                randomIndex = _randomIntGenerator.Next(maxInt); //- A new integer
                 if(randomIndex != excludeInt) // - this prevents the excluded int from being produced
                     if(allowZero || randomIndex != 0) { //- stop generating
                             randomInside = false;
@@ -819,8 +804,7 @@ namespace MelbeMex.Transport.CE.Core
 				// Bytes are decoded as UTF-8, which matches ASCII only for values below 0x80.
 				System.Text.Encoding enc = System.Text.Encoding.UTF8;
         
-				string Result = enc.GetString(ByteArray, 0, ByteArray.Length);
-				return Result;
+				return enc.GetString(ByteArray, 0, ByteArray.Length);
 			}
 			#endregion
 			#endregion			
@@ -1039,7 +1023,7 @@ namespace MelbeMex.Transport.CE.Core
 						}
 					}
 
-                    return sNumber.ToString();
+                    return sNumber;
 				}
 				catch
 				{
