@@ -408,9 +408,9 @@ namespace MelbeMex.Transport.CE.Core
         /// <summary>
         /// Converts radians to degrees
         /// </summary>
-        public static double ToDegrees(double degree)
+        public static double ToDegrees(double radians)
         {
-            return degree * 180 / Math.PI;
+            return radians * 180 / Math.PI;
         }
         /// <summary>
         /// Given start and end points as Lat/Long converts distance between them into metres
