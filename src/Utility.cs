@@ -340,16 +340,16 @@ namespace MelbeMex.Transport.CE.Core
 			if((maxInt == 1 && (!allowZero || excludeInt == 0)) || (maxInt == 2 && !allowZero && excludeInt == 1))
 					return 0;            
 
-            bool randomInside = true;    //- used for the loop
+            bool keepGenerating = true;    //- used for the loop
             int randomIndex = 0;
             // One generator for every call, so calls within the same second give different numbers.
             lock(_randomIntGenerator)
-            while(randomInside)         //- generation cycle
+            while(keepGenerating)         //- generation cycle
             {
                 randomIndex = _randomIntGenerator.Next(maxInt); //- A new integer
                 if(randomIndex != excludeInt) // - this prevents the excluded int from being produced
                     if(allowZero || randomIndex != 0) { //- stop generating
-                            randomInside = false;
+                            keepGenerating = false;
 						}			
             }
             return randomIndex;
