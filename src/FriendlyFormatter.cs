@@ -48,8 +48,8 @@ namespace MelbeMex.Transport.CE.Core
                     else
                     {
                         long seconds = System.Convert.ToInt64(arg);
-                        // There are 10,000,000 ticks per second, so 90 gives 1 Minute 30 Seconds.
-                        span = new TimeSpan(seconds * 10000000);
+                        // 90 gives 1 Minute 30 Seconds.
+                        span = new TimeSpan(seconds * TimeSpan.TicksPerSecond);
                     }
                     // 0 - 59
                     if (span.TotalSeconds < 60)
@@ -73,8 +73,8 @@ namespace MelbeMex.Transport.CE.Core
                     else
                     {
                         long minutes = System.Convert.ToInt64(arg);
-                        // There are 600,000,000 ticks per minute; 130 gives "2 Hours 10 Minutes".
-                        span = new TimeSpan(minutes * 600000000);
+                        // 130 gives "2 Hours 10 Minutes".
+                        span = new TimeSpan(minutes * TimeSpan.TicksPerMinute);
                     }
                     if (span.TotalMinutes < 60)
                         return string.Format("{0} Minutes", (int)span.TotalMinutes);
