@@ -317,14 +317,14 @@ namespace MelbeMex.Transport.CE.Core
 						RegistryKey timeZones = Registry.LocalMachine.OpenSubKey(SKEY_TIMEZONE);
 						try
 						{
-							string[] ss = timeZones.GetSubKeyNames();
-							foreach (string s in ss)
+							string[] zoneNames = timeZones.GetSubKeyNames();
+							foreach (string zoneName in zoneNames)
 							{
-								RegistryKey zone = timeZones.OpenSubKey(s);
+								RegistryKey zone = timeZones.OpenSubKey(zoneName);
 								try
 								{
 									TimeZone tz = new TimeZone();
-									tz._name = s;
+									tz._name = zoneName;
 									tz._displayName = (string)zone.GetValue("Display");
 									tz._standardName = (string)zone.GetValue("Std");
 									tz._daylightName = (string)zone.GetValue("Dlt");
