@@ -353,8 +353,8 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
 		/// Processes a send current state packet
 		/// </summary>
 		/// <param name="currentState"></param>
-		/// <param name="iPEndPoint"></param>
-        private void SendState(SendCurrentStatePacket currentState, IPEndPoint iPEndPoint)
+		/// <param name="endPoint"></param>
+        private void SendState(SendCurrentStatePacket currentState, IPEndPoint endPoint)
         {
             _log.ErrorFormat("SendingMDT State: {0} Value: {1}", currentState.State, currentState.Value);
             if (currentState.State == RequestedState.MDTState)
@@ -375,7 +375,7 @@ namespace MelbeMex.Transport.CE.Core.ShellApi
                 catch (Exception ex)
                 {
                     _log.Error("Error reading SendState command. " + ex.Message, ex);
-                    SendErrorMessage(ex.Message, currentState.Type, iPEndPoint);
+                    SendErrorMessage(ex.Message, currentState.Type, endPoint);
                 }
             }
         }
